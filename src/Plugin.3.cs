@@ -440,7 +440,7 @@ namespace ProperButler
                         {
                             DoorLock target; int tside; Vector3 tdrop;
                             if (FarRoom(s, me, out target, out tside, out tdrop))
-                            { s.MaintDoor = target; s.MaintSide = tside; s.MaintDrop = tdrop; }
+                            { s.MaintDoor = target; s.MaintSide = tside; s.MaintDrop = tdrop; SharedMaintDoor = target; SharedMaintSide = tside; SharedMaintDrop = tdrop; }
                             else
                             {
                                 foreach (GrabbableObject g in s.LostFound) DropItemEverywhere(butler, g, me);

@@ -8,7 +8,6 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.Rendering;
 using Unity.Netcode;
 
 namespace ProperButler

@@ -16,8 +16,6 @@ namespace ProperButler;
 
 public partial class Plugin : BaseUnityPlugin
 {
-    internal static ConfigEntry<float> WitnessRange;
-
     internal static void UnlockDoorPrefix(DoorLock __instance)
     {
         try

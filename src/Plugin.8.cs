@@ -699,7 +699,7 @@ namespace ProperButler
         }
 
         private static void PatchMethod(Harmony harmony, Type type, string methodName,
-                                        string prefix, string postfix)
+                                        string prefix = null, string postfix = null)
         {
             MethodInfo target = AccessTools.Method(type, methodName);
             if (target == null)

@@ -47,7 +47,6 @@ namespace ProperButler
         private const float SwatRange = 2.9f;
         private const float SwatCooldown = 1.4f;
         private const float BugSeeRange = 18f;
-        private static float nextEnemyList;
 
         private const int BaStare = 1;
         private const int BaClean = 2;
@@ -132,7 +131,6 @@ namespace ProperButler
         private const float PatrolAvoidGuest = 14f;
         private const float PatrolGiveUp = 45f;
 
-        internal static ManualLogSource Log;
         internal static ConfigEntry<float> PersonalSpace;
         internal static ConfigEntry<float> PoliteDistance;
         internal static ConfigEntry<float> PreferredWatchDistance;
@@ -453,6 +451,7 @@ namespace ProperButler
                             s.MaintDoor = s.AkDoor;
                             s.MaintSide = s.AkSide;
                             s.MaintDrop = s.AkDrop;
+                            SharedMaintDoor = s.MaintDoor; SharedMaintSide = s.MaintSide; SharedMaintDrop = s.MaintDrop;
                         }
                         else { Note("Picking a room the usual way instead."); found = false; }
 

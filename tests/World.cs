@@ -1,0 +1,71 @@
+// The host's part for the tests: one plug-in per process, loaded once as BepInEx loads it, and a fresh
+// scene (host, level, log) for each test.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BepInEx.Logging;
+using ProperButler;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class World
+{
+    // A corridor with a room at each end: the west one has the main entrance, the east one a door.
+    public static readonly string[] House =
+    {
+        "######################",
+        "#E.....#######.......#",
+        "#......D.....D.......#",
+        "#......D.....D.......#",
+        "#......#######.......#",
+        "######################",
+    };
+
+    public static readonly List<string> LoadLog = new List<string>();
+    public static readonly List<string> Log = new List<string>();
+    public static string ConfigFile;
+    static Plugin plugin;
+
+    // The cfg a user edited before the first load: a range value past its bound, a value the list
+    // refuses, and the debug log on.
+    static void Load()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "ProperButlerTests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        Paths.ConfigPath = dir;
+        ConfigFile = Path.Combine(dir, "ProperButler.cfg");
+        File.WriteAllText(ConfigFile, "[AfterKill]\nCleanSeconds = 50\nHideStyle = Kitchen\n\n[Debug]\nDebugLog = true\n");
+        ManualLogSource.Written += line => (plugin ? Log : LoadLog).Add(line);
+        var go = new GameObject("BepInEx_Manager");
+        plugin = go.AddComponent<Plugin>();
+    }
+
+    // A new round on the host: the level built, the plug-in loaded (once), the handlers registered.
+    public static LevelBuilder Start(params string[] rows)
+    {
+        Engine.Reset();
+        if (!plugin) Load();
+        NetworkManager.StartHost(1);
+        var level = LevelBuilder.Build(rows.Length > 0 ? rows : House);
+        Engine.Step();
+        Log.Clear();
+        return level;
+    }
+
+    public static bool Logged(string part) => Log.Exists(l => l.Contains(part));
+
+    // Game time passes until the condition holds or the time is up.
+    public static bool RunUntil(Func<bool> done, float seconds)
+    {
+        for (float t = 0; t < seconds; t += 0.02f)
+        {
+            if (done()) return true;
+            Engine.Step();
+        }
+        return done();
+    }
+}
