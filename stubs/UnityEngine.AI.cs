@@ -27,11 +27,6 @@ namespace UnityEngine.AI
     {
         public Vector3[] corners { get; internal set; } = new Vector3[0];
         public NavMeshPathStatus status { get; internal set; }
-
-        public void ClearCorners()
-        {
-            corners = new Vector3[0];
-        }
     }
 
     public class NavMeshObstacle : Behaviour
@@ -276,8 +271,6 @@ namespace UnityEngine.AI
         const float Radius = 0.3f;
 
         public float speed = 3.5f;
-        public float angularSpeed = 120f;
-        public float acceleration = 8f;
         public bool isStopped;
         public bool updateRotation = true;
         public int areaMask = -1;
@@ -339,14 +332,6 @@ namespace UnityEngine.AI
             corners = new Vector3[0];
             next = 0;
             status = NavMeshPathStatus.PathComplete;
-        }
-
-        public bool Warp(Vector3 newPosition)
-        {
-            if (!NavMesh.SamplePosition(newPosition, out NavMeshHit h, NavMesh.Near, areaMask)) return false;
-            transform.position = h.position;
-            ResetPath();
-            return true;
         }
 
         // Called once a frame by Engine.Step.

@@ -168,8 +168,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get => par; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public Transform root => par == null ? this : par.root;
         public IEnumerator GetEnumerator() => new List<Transform>(children).GetEnumerator();
 
@@ -222,12 +220,6 @@ namespace UnityEngine
 
         public Transform Find(string name) => children.Find(c => c.name == name);
 
-        public void LookAt(Vector3 target)
-        {
-            var dir = target - position;
-            if (dir.sqrMagnitude > 1e-10f) { rotation = Quaternion.LookRotation(dir); }
-        }
-
         // Component-wise a / b, with 0 where b is 0.
         static Vector3 Div(Vector3 a, Vector3 b) =>
             new Vector3(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);
@@ -267,8 +259,6 @@ namespace UnityEngine
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 normal) => v - Project(v, normal);
-        public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
 
         public static float Angle(Vector3 from, Vector3 to)
         {
@@ -283,11 +273,6 @@ namespace UnityEngine
             return m <= maxDelta || m == 0f ? target : current + d / m * maxDelta;
         }
 
-        public static Vector3 Project(Vector3 v, Vector3 normal)
-        {
-            float s = normal.sqrMagnitude;
-            return s < Mathf.Epsilon ? zero : normal * (Dot(v, normal) / s);
-        }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -398,8 +383,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
-        public const float Infinity = float.PositiveInfinity;
-        public static readonly float Epsilon = float.Epsilon;
         internal const float Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
 
         public static float Abs(float f) => Math.Abs(f);
@@ -418,7 +401,6 @@ namespace UnityEngine
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
         public static float MoveTowards(float cur, float target, float maxDelta) => Math.Abs(target - cur) <= maxDelta ? target : cur + Sign(target - cur) * maxDelta;
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
@@ -426,21 +408,18 @@ namespace UnityEngine
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Floor(float f) => (float)Math.Floor(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
         public static float Round(float f) => (float)Math.Round(f);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
-        public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
     }
 
     public static class Random
     {
-        static System.Random rng = new System.Random();
+        static readonly System.Random rng = new System.Random();
 
-        public static void InitState(int seed) => rng = new System.Random(seed);
         public static float value => (float)(rng.Next() / (double)(int.MaxValue - 1));
         public static float Range(float min, float max) => min + value * (max - min);
         public static int Range(int min, int max) => max > min ? rng.Next(min, max) : min;
@@ -501,7 +480,6 @@ namespace UnityEngine
     {
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
-        public bool isKinematic { get; set; }
     }
 
     // A box in the transform's local space (center, size); lossyScale scales the size.
@@ -525,15 +503,6 @@ namespace UnityEngine
                 var e = Abs(r * Vector3.right) * h.x + Abs(r * Vector3.up) * h.y + Abs(r * Vector3.forward) * h.z;
                 return new Bounds(WorldCenter, e * 2f);
             }
-        }
-
-        public Vector3 ClosestPoint(Vector3 p)
-        {
-            var r = transform.rotation;
-            var h = Half;
-            var l = Quaternion.Inverse(r) * (p - WorldCenter);
-            l = new Vector3(Mathf.Clamp(l.x, -h.x, h.x), Mathf.Clamp(l.y, -h.y, h.y), Mathf.Clamp(l.z, -h.z, h.z));
-            return WorldCenter + r * l;
         }
 
         // True when the segment enters the box; a start inside the box does not count (as with Unity's casts).
@@ -580,16 +549,13 @@ namespace UnityEngine
     {
         readonly Dictionary<string, int> ints = new Dictionary<string, int>();
         readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
-        readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         public List<string> Triggers { get; } = new List<string>();
 
         public void SetTrigger(string n) => Triggers.Add(n);
         public void SetInteger(string n, int v) => ints[n] = v;
         public void SetBool(string n, bool v) => bools[n] = v;
-        public void SetFloat(string n, float v) => floats[n] = v;
         public int GetInteger(string n) => ints.TryGetValue(n, out var v) ? v : 0;
         public bool GetBool(string n) => bools.TryGetValue(n, out var v) && v;
-        public float GetFloat(string n) => floats.TryGetValue(n, out var v) ? v : 0f;
     }
 
     // Plays nothing; keeps the state and the playback time (advanced by Engine.Step).
@@ -649,12 +615,6 @@ namespace UnityEngine
         public bool SetData(float[] values, int offsetSamples)
         {
             Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels));
-            return true;
-        }
-
-        public bool GetData(float[] values, int offsetSamples)
-        {
-            Array.Copy(data, offsetSamples * channels, values, 0, Math.Min(values.Length, data.Length - offsetSamples * channels));
             return true;
         }
     }
