@@ -42,6 +42,7 @@ public partial class Plugin : BaseUnityPlugin
             if (s0(leader).Score.TryGetValue(id, out var sc))
                 s.Score[id] = Mathf.Max(sc, s.Score.TryGetValue(id, out var cur) ? cur : 0f);
             s.MurderReady = true;
+            s.StalkTarget = victim; // BlockMurder lets him kill only his own stalk target
             // AssistPoll skips Butlers with this set.
             s.AssistKill = true; // joined, not started
             try
