@@ -215,7 +215,7 @@ namespace ProperButler
         public PlayerControllerB Victim;
     }
 
-    // The shape of one buzz: height over baseline, loudness at fullest, attack (s), duration (s),
+    // The shape of one buzz: height over baseline, loudness at fullest, duration (s), attack (s),
     // tremolo rate (Hz; 0 = none).
     internal struct BuzzStyle
     {
@@ -225,7 +225,7 @@ namespace ProperButler
         public float Dur;
         public float Trem;
 
-        public BuzzStyle(float pitch, float vol, float attack, float dur, float trem)
+        public BuzzStyle(float pitch, float vol, float dur, float attack, float trem)
         {
             Pitch = pitch;
             Vol = vol;

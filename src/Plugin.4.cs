@@ -102,7 +102,7 @@ namespace ProperButler
         /// </summary>
         static bool IsChatLine(int line) => line >= (int)Line.Chat && line <= (int)Line.Greet;
 
-        // Style: height over baseline, loudness at fullest, attack (s), duration (s), tremolo rate (Hz; 0 = none).
+        // Style: height over baseline, loudness at fullest, duration (s), attack (s), tremolo rate (Hz; 0 = none).
         static BuzzStyle StyleFor(Line line)
         {
             switch (line)
@@ -128,8 +128,8 @@ namespace ProperButler
         static int VariantCount(int line)
         {
             if (VoiceLinesMode) { return VoiceCount(line); }
-            if (BuzzMode && line == (int)Line.Chat) { return Whispers.Count; }
-            // Vanilla and Off have no variants, and in Buzz mode only plain chat has them.
+            if (BuzzMode && IsChatLine(line)) { return Whispers.Count; }
+            // Vanilla and Off have no variants, and in Buzz mode only the chat lines (whispers) have them.
             return 0;
         }
 
@@ -148,7 +148,7 @@ namespace ProperButler
             var style = StyleFor((Line)line);
             if (IsChatLine(line))
             {
-                if (line == (int)Line.Chat && Whispers.Count > 0)
+                if (Whispers.Count > 0)
                 {
                     // Math.Abs allows a negative version. Because the files are sorted on load, a
                     // given version picks the same file on every machine that has the same
