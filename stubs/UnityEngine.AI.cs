@@ -277,10 +277,16 @@ namespace UnityEngine.AI
         public int avoidancePriority = 50;
         public ObstacleAvoidanceType obstacleAvoidanceType = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         public Vector3 velocity { get; set; }
-        public Vector3 destination { get; private set; }
+        // Without a path, where he stands (on the floor), as Unity's agent reports it.
+        public Vector3 destination
+        {
+            get => hasPath ? target : NavMesh.SamplePosition(transform.position, out NavMeshHit h, NavMesh.Near, areaMask) ? h.position : transform.position;
+            private set => target = value;
+        }
         public bool pathPending => false;
 
         Vector3[] corners = new Vector3[0];
+        Vector3 target;
         int next; // the corner being walked to
         NavMeshPathStatus status;
 
