@@ -16,6 +16,7 @@ public class MurderTests
         var level = World.Start();
         var butler = level.SpawnButler(level.Cell(19, 2));
         var alice = level.SpawnPlayer(level.Cell(15, 3), "Alice");
+        butler.transform.rotation = Quaternion.LookRotation(alice.transform.position - butler.transform.position);   // facing her
         bool show = Plugin.ShowRemarks.Value;
         Plugin.ShowRemarks.Value = true;
         try
@@ -46,6 +47,7 @@ public class MurderTests
         var level = World.Start();
         var butler = level.SpawnButler(level.Cell(19, 2));
         var alice = level.SpawnPlayer(level.Cell(15, 3), "Alice");
+        butler.transform.rotation = Quaternion.LookRotation(alice.transform.position - butler.transform.position);   // facing her
         bool noMurder = Plugin.NoMurder.Value;
         Plugin.NoMurder.Value = true;
         try
