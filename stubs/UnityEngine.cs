@@ -418,7 +418,10 @@ namespace UnityEngine
 
     public static class Random
     {
-        static readonly System.Random rng = new System.Random();
+        static System.Random rng = new System.Random();
+
+        // The host's part seeds it so a run can be repeated.
+        public static void InitState(int seed) => rng = new System.Random(seed);
 
         public static float value => (float)(rng.Next() / (double)(int.MaxValue - 1));
         public static float Range(float min, float max) => min + value * (max - min);

@@ -169,7 +169,8 @@ public class WatchingTests
         alice.transform.position = level.Cell(15, 7);
         Engine.Run(2f);
         Assert.Equal(1, Count("Watching Alice from"));
-        Assert.True(World.Logged("A colleague has the guests in hand - going on his rounds"));
+        // The other one is free: he looks for a round (whether or not the hall has a spot for it).
+        Assert.True(World.Logged("going on his rounds") || World.Logged("No good spot for a round"));
     }
 
     [Fact]

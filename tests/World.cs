@@ -48,6 +48,7 @@ static class World
     public static LevelBuilder Start(params string[] rows)
     {
         Engine.Reset();
+        UnityEngine.Random.InitState(1);
         if (!plugin) Load();
         NetworkManager.StartHost(1);
         var level = LevelBuilder.Build(rows.Length > 0 ? rows : House);
