@@ -22,7 +22,7 @@ player.ConnectClientToPlayerObject();
 
 Engine.Run(2f);
 // She walks down the corridor into the Butler's room.
-for (int x = 2; x <= 12; x++)
+for (int x = 2; x <= 14; x++)
 {
     player.transform.position = level.Cell(x, 2);
     Engine.Run(0.3f);
