@@ -70,6 +70,57 @@ public class SyncTests
         }
     }
 
+    // The plug-in's own senders, called on the host as its jobs call them.
+    static void Host(string method, params object[] args) =>
+        typeof(Plugin).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, args);
+
+    static T Table<T>(string name) =>
+        (T)typeof(Plugin).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+
+    [Fact]
+    public void Sync_LockStalkCleanItemCarrySwatAndHeatAreAppliedOnAClient()
+    {
+        var level = World.Start();
+        var host = NetworkManager.Singleton;
+        var butler = level.SpawnButler(level.Cell(17, 3));
+        var bob = level.SpawnPlayer(level.Cell(15, 3), "Bob", 1, false);
+        var cup = level.SpawnScrap(level.Cell(18, 2), "Cup");
+        var door = level.Doors[1];
+        Engine.Run(0.5f);
+        butler.HitEnemy(1, bob, true, 1);      // marked: his heat goes out, and the knife look
+        Engine.Run(1f);
+        bob.DamagePlayer(100);                 // a body and a stain
+        var stain = StartOfRound.Instance.bloodObjectsContainer.Cast<Transform>().First().gameObject;
+        var state = Table<System.Runtime.CompilerServices.ConditionalWeakTable<ButlerEnemyAI, ButlerState>>("Butlers").GetOrCreateValue(butler);
+        Host("LockHalf", door);
+        Host("CleanEverywhere", stain.transform.position);
+        Host("SendItem", butler, cup, 0, true, cup.transform.position);
+        Host("CarryEverywhere", butler, bob, true);
+        Host("SendSwat", butler, 0, null);
+        var sent = host.CustomMessagingManager.Sent.Where(m => m.ClientId == 1).ToList();
+        foreach (var name in new[] { "Lock", "Stalk", "Clean", "Item", "Carry", "Swat", "Heat" })
+            Assert.Contains(sent, m => m.Name == "ProperButler." + name);
+
+        var client = Join(host, bob);
+        // The client's copies as they stood before the messages.
+        door.isLocked = false;
+        stain.SetActive(true);
+        cup.parentObject = null;
+        cup.isHeldByEnemy = false;
+        bob.deadBody.attachedTo = null;
+        state.ShowStalk = false;
+        Table<Dictionary<ulong, float>>("LocalHeat").Clear();
+        butler.creatureAnimator.Triggers.Clear();
+        foreach (var m in sent) client.CustomMessagingManager.Deliver(m.Name, 0, m.Data);
+        Assert.True(door.isLocked);
+        Assert.False(stain.activeSelf);
+        Assert.True(cup.isHeldByEnemy && cup.parentObject != null);
+        Assert.NotNull(bob.deadBody.attachedTo);
+        Assert.True(state.ShowStalk);
+        Assert.Contains("Stab", butler.creatureAnimator.Triggers);
+        Assert.Equal(1f, Table<Dictionary<ulong, float>>("LocalHeat")[butler.NetworkObjectId]);
+    }
+
     [Fact]
     public void Sync_HandlersOncePerManagerAndTablesClearedForANewOne()
     {
