@@ -48,6 +48,7 @@ static class World
     public static LevelBuilder Start(params string[] rows)
     {
         Engine.Reset();
+        Engine.Run(31f);   // a round starts well after the last: what the plug-in cached for 30 s has run out
         UnityEngine.Random.InitState(1);
         if (!plugin) Load();
         NetworkManager.StartHost(1);
