@@ -28,16 +28,6 @@ public class AfterKillTests
         Assert.True(World.RunUntil(() => World.Logged("Killed " + victim.playerUsername + " - tidying up."), 1f));
     }
 
-    // A player walks to a cell over frames.
-    private static void Walk(PlayerControllerB p, Vector3 to, float speed = 4f)
-    {
-        while (Vector3.Distance(p.transform.position, to) > 0.05f)
-        {
-            p.transform.position = Vector3.MoveTowards(p.transform.position, to, speed * 0.02f);
-            Engine.Step();
-        }
-    }
-
     private static int At(string part) => World.Log.FindIndex(l => l.Contains(part));
 
     [Fact]
@@ -205,14 +195,14 @@ public class AfterKillTests
         Assert.False(World.Logged("Bees attack"));
         Assert.True(Vector3.Distance(bees.transform.position, spot) < 2.5f);
 
-        Walk(alice, level.Cell(7, 2));
+        World.Walk(alice, level.Cell(7, 2));
         Assert.True(World.RunUntil(() => World.Logged("Bees attack Alice."), 1f));
-        Walk(alice, level.Cell(12, 2), 3f);
+        World.Walk(alice, level.Cell(12, 2), 0.06f);
         Engine.Run(1f);
         Assert.False(World.Logged("Bees gave up"));
         Assert.True(Vector3.Distance(bees.transform.position, spot) > 4f);   // they came after her
 
-        Walk(alice, level.Cell(20, 2));
+        World.Walk(alice, level.Cell(20, 2));
         Assert.True(World.RunUntil(() => World.Logged("Bees gave up on Alice."), 1f));
         Assert.True(World.RunUntil(() => Vector3.Distance(bees.transform.position, spot) < 2.5f, 10f));
         Assert.Null(bees.targetPlayer);
@@ -238,12 +228,12 @@ public class AfterKillTests
             Engine.Run(2f);
             Assert.True(World.Logged("Bees out - guarding 8 m around the body, chasing up to 8 m."));
             Assert.False(World.Logged("Bees attack"));      // 5 m off, but behind the wall
-            Walk(alice, level.Cell(6, 3));
+            World.Walk(alice, level.Cell(6, 3));
             Assert.True(World.RunUntil(() => World.Logged("Bees attack Alice."), 1f));
-            Walk(alice, level.Cell(10, 3));                 // 7.3 m: past 5, inside 8
+            World.Walk(alice, level.Cell(10, 3));                 // 7.3 m: past 5, inside 8
             Engine.Run(0.5f);
             Assert.False(World.Logged("Bees gave up"));
-            Walk(alice, level.Cell(12, 3));
+            World.Walk(alice, level.Cell(12, 3));
             Assert.True(World.RunUntil(() => World.Logged("Bees gave up on Alice."), 1f));
         }
         finally

@@ -39,8 +39,8 @@ public class DoorTests
         Assert.True(butler.transform.position.x < 12f);   // through the doorway into the corridor
     }
 
-    [Fact]
-    public void Trap_MarkedPlayerIsFollowedInLockedInAndLetOutOnceGone()
+    // Alice hits him (marked), opens the east door and walks in to the spot, then the test goes on.
+    static void Trap(Vector3 to, Action<LevelBuilder, ButlerEnemyAI, PlayerControllerB, DoorLock> then)
     {
         var level = World.Start();
         var butler = level.SpawnButler(level.Cell(9, 2));
@@ -54,7 +54,16 @@ public class DoorTests
             butler.HitEnemy(1, alice, true, 1);
             Engine.Run(0.5f);
             door.OpenOrCloseDoor(alice);
-            Walk(alice, new Vector3(17f, 0f, 3.5f));
+            World.Walk(alice, to, 0.1f);
+            then(level, butler, alice, door);
+        }
+        finally { Plugin.NoMurder.Value = noMurder; }
+    }
+
+    [Fact]
+    public void Trap_MarkedPlayerIsFollowedInLockedInAndLetOutOnceGone() =>
+        Trap(new Vector3(17f, 0f, 3.5f), (level, butler, alice, door) =>
+        {
             Assert.True(World.Logged("Alice went through a door - following them in to lock it."));
             Assert.True(World.RunUntil(() => door.isLocked, 5f));
             Assert.False(IsOpen(door));
@@ -70,9 +79,7 @@ public class DoorTests
             alice.transform.position = level.Cell(1, 1);
             Assert.True(World.RunUntil(() => !door.isLocked, 3f));
             Assert.True(World.Logged("Unlocked a door."));
-        }
-        finally { Plugin.NoMurder.Value = noMurder; }
-    }
+        });
 
     [Fact]
     public void Doors_BrushingPastADoorLeavesItShutCrossingOpensIt()
@@ -180,21 +187,9 @@ public class DoorTests
     }
 
     [Fact]
-    public void LockedIn_WaitsOutAColleaguesTrapThenLetsHimselfOut()
-    {
-        var level = World.Start();
-        var trapper = level.SpawnButler(level.Cell(9, 2));
-        var alice = level.SpawnPlayer(level.Cell(11, 3), "Alice");
-        var door = level.Doors.Single(d => d.transform.position.x > 10);
-        bool noMurder = Plugin.NoMurder.Value;
-        Plugin.NoMurder.Value = true;   // she is alone with him: no attack in these tests
-        try
+    public void LockedIn_WaitsOutAColleaguesTrapThenLetsHimselfOut() =>
+        Trap(new Vector3(19f, 0f, 1.5f), (level, trapper, alice, door) =>
         {
-            Engine.Run(0.5f);
-            trapper.HitEnemy(1, alice, true, 1);
-            Engine.Run(0.5f);
-            door.OpenOrCloseDoor(alice);
-            Walk(alice, new Vector3(19f, 0f, 1.5f));
             Assert.True(World.RunUntil(() => door.isLocked, 5f));
             // A colleague shut in with them.
             var other = level.SpawnButler(level.Cell(15, 4));
@@ -203,9 +198,7 @@ public class DoorTests
             Assert.True(door.isLocked);
             Assert.True(World.RunUntil(() => !door.isLocked, 15f));
             Assert.True(World.Logged("Waited long enough - letting himself out of a colleague's trap."));
-        }
-        finally { Plugin.NoMurder.Value = noMurder; }
-    }
+        });
 
     [Fact]
     public void Navigation_ASmallRoomMeasuresSmallerThanAHall()
@@ -223,18 +216,6 @@ public class DoorTests
         float small = (float)roomSize.Invoke(null, new object[] { level.Cell(5, 6) });
         float hall = (float)roomSize.Invoke(null, new object[] { level.Cell(5, 2) });
         Assert.True(small < hall, small + " vs " + hall);
-    }
-
-    // A player walks in a straight line, a step a frame, to the spot.
-    static void Walk(PlayerControllerB p, Vector3 to)
-    {
-        Vector3 from = p.transform.position;
-        int steps = Mathf.CeilToInt(Vector3.Distance(from, to) / 0.1f);
-        for (int i = 1; i <= steps; i++)
-        {
-            p.transform.position = Vector3.Lerp(from, to, (float)i / steps);
-            Engine.Step();
-        }
     }
 
     static bool IsOpen(DoorLock d) =>

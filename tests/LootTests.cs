@@ -134,6 +134,5 @@ public class LootTests
     }
 
     // The plug-in's own table of stashed pieces (his lost and found, a body's room).
-    private static HashSet<GrabbableObject> Stashed() =>
-        (HashSet<GrabbableObject>)typeof(Plugin).GetField("Stashed", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+    private static HashSet<GrabbableObject> Stashed() => World.Table<HashSet<GrabbableObject>>("Stashed");
 }

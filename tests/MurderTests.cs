@@ -196,18 +196,13 @@ public class MurderTests
 
     static ButlerState State(ButlerEnemyAI b)
     {
-        var table = (ConditionalWeakTable<ButlerEnemyAI, ButlerState>)typeof(Plugin).GetField("Butlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        return table.GetOrCreateValue(b);
+        return World.Table<ConditionalWeakTable<ButlerEnemyAI, ButlerState>>("Butlers").GetOrCreateValue(b);
     }
 
     // The player walks to the exit over frames at 4 m/s and goes out through it.
     static void Leave(PlayerControllerB p, Vector3 exit)
     {
-        while (Vector3.Distance(p.transform.position, exit) > 0.05f)
-        {
-            p.transform.position = Vector3.MoveTowards(p.transform.position, exit, 0.08f);
-            Engine.Step();
-        }
+        World.Walk(p, exit);
         p.isInsideFactory = false;
         p.transform.position = new Vector3(-50f, 0f, 0f);
         Engine.Run(0.2f);

@@ -25,19 +25,6 @@ public class NaughtinessTests
     static List<Plugin.Line> Said() => NetworkManager.Singleton.CustomMessagingManager.Sent
         .Where(m => m.Name == "ProperButler.Say").Select(m => (Plugin.Line)BitConverter.ToInt32(m.Data, 8)).ToList();
 
-    static int Count(string part) => World.Log.Count(l => l.Contains(part));
-
-    // Walks a player to a spot in even steps, one a frame.
-    static void Walk(Component p, Vector3 to, float metresPerFrame)
-    {
-        var from = p.transform.position;
-        int steps = Mathf.CeilToInt(Vector3.Distance(from, to) / metresPerFrame);
-        for (int i = 1; i <= steps; i++)
-        {
-            p.transform.position = Vector3.Lerp(from, to, (float)i / steps);
-            Engine.Step();
-        }
-    }
 
     [Fact]
     public void Maintenance_PlayerSeenInHisRoomAfterABodyIsHiddenThereIsMarked()
@@ -56,7 +43,7 @@ public class NaughtinessTests
         Assert.True(World.Logged("Bob +15 (in the maintenance room) -> 15/15"));
         Assert.Contains(Plugin.Line.WarnedMaintYoureAlsoObserved, Said());
         Engine.Run(5f);  // while he puts the body down and locks up: no second score
-        Assert.Equal(1, Count("(in the maintenance room)"));
+        Assert.Equal(1, World.Count("(in the maintenance room)"));
     }
 
     [Fact]
@@ -100,14 +87,14 @@ public class NaughtinessTests
         butler.OnCollideWithPlayer(touch);
         Assert.True(World.Logged("Alice +1 (bumped into him) -> 1/15"));
         Assert.True(World.Logged("Someone bumped into him - no stab."));
-        Assert.Equal(1, Count("(bumped into him)"));  // 5 s between bumps
+        Assert.Equal(1, World.Count("(bumped into him)"));  // 5 s between bumps
         Assert.Equal(100, alice.health);
         Assert.Contains(Plugin.Line.Bump, Said());
         Engine.Run(3f);
         // Across the room at 7.5 m/s, close past him.
         alice.transform.position = level.Cell(14, 1);
         Engine.Run(0.5f);
-        Walk(alice, level.Cell(20, 1), 0.15f);
+        World.Walk(alice, level.Cell(20, 1), 0.15f);
         Assert.True(World.Logged("Alice +1 (sprinting past him) -> 2/15"));
         Assert.Contains(Plugin.Line.Sprint, Said());
     }

@@ -74,9 +74,6 @@ public class SyncTests
     static void Host(string method, params object[] args) =>
         typeof(Plugin).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, args);
 
-    static T Table<T>(string name) =>
-        (T)typeof(Plugin).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-
     [Fact]
     public void Sync_LockStalkCleanItemCarrySwatAndHeatAreAppliedOnAClient()
     {
@@ -91,7 +88,7 @@ public class SyncTests
         Engine.Run(1f);
         bob.DamagePlayer(100);                 // a body and a stain
         var stain = StartOfRound.Instance.bloodObjectsContainer.Cast<Transform>().First().gameObject;
-        var state = Table<System.Runtime.CompilerServices.ConditionalWeakTable<ButlerEnemyAI, ButlerState>>("Butlers").GetOrCreateValue(butler);
+        var state = World.Table<System.Runtime.CompilerServices.ConditionalWeakTable<ButlerEnemyAI, ButlerState>>("Butlers").GetOrCreateValue(butler);
         Host("LockHalf", door);
         Host("CleanEverywhere", stain.transform.position);
         Host("SendItem", butler, cup, 0, true, cup.transform.position);
@@ -109,7 +106,7 @@ public class SyncTests
         cup.isHeldByEnemy = false;
         bob.deadBody.attachedTo = null;
         state.ShowStalk = false;
-        Table<Dictionary<ulong, float>>("LocalHeat").Clear();
+        World.Table<Dictionary<ulong, float>>("LocalHeat").Clear();
         butler.creatureAnimator.Triggers.Clear();
         foreach (var m in sent) client.CustomMessagingManager.Deliver(m.Name, 0, m.Data);
         Assert.True(door.isLocked);
@@ -118,7 +115,7 @@ public class SyncTests
         Assert.NotNull(bob.deadBody.attachedTo);
         Assert.True(state.ShowStalk);
         Assert.Contains("Stab", butler.creatureAnimator.Triggers);
-        Assert.Equal(1f, Table<Dictionary<ulong, float>>("LocalHeat")[butler.NetworkObjectId]);
+        Assert.Equal(1f, World.Table<Dictionary<ulong, float>>("LocalHeat")[butler.NetworkObjectId]);
     }
 
     [Fact]

@@ -49,8 +49,6 @@ public class WatchingTests
 
     static float Flat(Vector3 a, Vector3 b) => Vector3.Distance(new Vector3(a.x, 0f, a.z), new Vector3(b.x, 0f, b.z));
 
-    static int Count(string part) => World.Log.Count(l => l.Contains(part));
-
     // The player walks east cell by cell along row z.
     static void Walk(PlayerControllerB p, LevelBuilder level, int fromX, int toX, int z)
     {
@@ -168,7 +166,7 @@ public class WatchingTests
         Engine.Run(1f);
         alice.transform.position = level.Cell(15, 7);
         Engine.Run(2f);
-        Assert.Equal(1, Count("Watching Alice from"));
+        Assert.Equal(1, World.Count("Watching Alice from"));
         // The other one is free: he looks for a round (whether or not the hall has a spot for it).
         Assert.True(World.Logged("going on his rounds") || World.Logged("No good spot for a round"));
     }
@@ -187,7 +185,7 @@ public class WatchingTests
         Vector3 end = free.transform.position;
         Engine.Run(2.5f);
         Assert.Equal(end, free.transform.position);   // looking about
-        Assert.True(World.RunUntil(() => Count("going on his rounds") == 2, 5f));
+        Assert.True(World.RunUntil(() => World.Count("going on his rounds") == 2, 5f));
     }
 
     // A single Butler goes on rounds only with ActivePatrol and PatrolWhenAlone both on.
@@ -224,7 +222,7 @@ public class WatchingTests
             var b = level.SpawnButler(level.Cell(5, 3));
             level.SpawnPlayer(level.Cell(15, 3), "Alice");
             Assert.True(World.RunUntil(() => World.Logged("The chat is over - back to it."), 30f));
-            Assert.Equal(1, Count("Two Butlers stop for a chat."));
+            Assert.Equal(1, World.Count("Two Butlers stop for a chat."));
             Assert.True(Flat(a.transform.position, b.transform.position) < 4f);
             Assert.Equal(new[] { "Butler: Good evening.", "Butler: Good evening to you.",
                 "Butler: The guests seem well enough behaved.", "Butler: Frightful lot this evening." }, HUDManager.Instance.ChatLines);
@@ -250,7 +248,7 @@ public class WatchingTests
         World.Log.Clear();
         a.DetectNoise(alice.transform.position, 1f, 0, 75);   // marked by b: no points
         b.DetectNoise(alice.transform.position, 1f, 0, 75);   // warned by a: no second warning
-        Assert.Equal(2, Count("Alice (shouting) - already marked."));
+        Assert.Equal(2, World.Count("Alice (shouting) - already marked."));
         Assert.False(World.Logged("warned"));
     }
 
@@ -272,7 +270,7 @@ public class WatchingTests
             Assert.True(World.RunUntil(() => World.Logged("The chat is over - back to it."), 30f));
             float end = Time.time;
             if (news) a.HitEnemy(0, alice, false, 1);
-            bool met = World.RunUntil(() => Count("Two Butlers stop for a chat.") == 2, 25f);
+            bool met = World.RunUntil(() => World.Count("Two Butlers stop for a chat.") == 2, 25f);
             Assert.Equal(again > 0f, met);
             if (met) Assert.InRange(Time.time - end, again, again + 0.7f);
         }

@@ -3,6 +3,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
 using ProperButler;
@@ -59,6 +61,24 @@ static class World
     }
 
     public static bool Logged(string part) => Log.Exists(l => l.Contains(part));
+
+    public static int Count(string part) => Log.Count(l => l.Contains(part));
+
+    // One of the plug-in's own static tables.
+    public static T Table<T>(string name) =>
+        (T)typeof(Plugin).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+    // Walks a player (or anything) to a spot in even steps, one a frame (0.08 m a frame is 4 m/s).
+    public static void Walk(Component p, Vector3 to, float metresPerFrame = 0.08f)
+    {
+        var from = p.transform.position;
+        int steps = Mathf.CeilToInt(Vector3.Distance(from, to) / metresPerFrame);
+        for (int i = 1; i <= steps; i++)
+        {
+            p.transform.position = Vector3.Lerp(from, to, (float)i / steps);
+            Engine.Step();
+        }
+    }
 
     // Game time passes until the condition holds or the time is up.
     public static bool RunUntil(Func<bool> done, float seconds)
