@@ -117,7 +117,7 @@ namespace ProperButler
                 case Line.Marked:
                     return new BuzzStyle(2.6f, 1.0f, 1.75f, 0.03f, PatrolAvoidGuest);
                 case Line.Trap: case Line.Murder:
-                    return new BuzzStyle(3.2f, 1.0f, 0.7f, SwatCooldown, 0f);
+                    return new BuzzStyle(3.2f, 1.0f, SwatCooldown, 0.7f, 0f);
                 case Line.Clean: case Line.BugDead: case Line.LockBody:
                     return new BuzzStyle(1.8f, 0.45f, StalkSpace, 0.4f, 0f);
                 default: // chatter

@@ -221,13 +221,11 @@ namespace BepInEx.Configuration
             if (Description.AcceptableValues != null) { sb.AppendLine(Description.AcceptableValues.ToDescriptionString()); }
         }
 
-        // A range clamps; a value a list does not hold becomes the default.
+        // The entry keeps what the rule's Clamp gives: a range clamps, a list gives its first value.
         T Accept(T v)
         {
             var rule = Description.AcceptableValues;
-            if (rule == null) { return v; }
-            v = (T)rule.Clamp(v);
-            return rule.IsValid(v) ? v : DefaultValue;
+            return rule == null ? v : (T)rule.Clamp(v);
         }
     }
 
@@ -264,7 +262,7 @@ namespace BepInEx.Configuration
         public AcceptableValueList(params T[] acceptableValues) => AcceptableValues = acceptableValues;
 
         public T[] AcceptableValues { get; }
-        public override object Clamp(object value) => value;
+        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
         public override bool IsValid(object value) => value is T v && AcceptableValues.Contains(v);
 
         public override string ToDescriptionString() =>

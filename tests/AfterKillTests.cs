@@ -1,4 +1,5 @@
 // Jobs 11 (after the kill) and 17 (bees guard the body) of ../shared/JOBS.md, and the rules they rest on.
+using System;
 using System.Linq;
 using GameNetcodeStuff;
 using ProperButler;
@@ -6,8 +7,13 @@ using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
-public class AfterKillTests
+public class AfterKillTests : IDisposable
 {
+    // A test's HideStyle, and the value the cfg gave it back when the test is over.
+    string hideStyle;
+    void Hide(string style) { hideStyle ??= Plugin.HideStyle.Value; Plugin.HideStyle.Value = style; }
+    public void Dispose() { if (hideStyle != null) Plugin.HideStyle.Value = hideStyle; }
+
     // One hall for the bees, the spot at its west end.
     static readonly string[] Hall =
     {
@@ -34,6 +40,7 @@ public class AfterKillTests
     public void AfterKill_SweepsTheMessThenCarriesBodyAndThingsToAFarRoomAndLocksIt()
     {
         var level = World.Start();
+        Hide("Bracken");
         var butler = level.SpawnButler(level.Cell(4, 3));
         var alice = level.SpawnPlayer(level.Cell(10, 2), "Alice");
         alice.DamagePlayer(5);                              // an old stain in the corridor, 5 m off
@@ -74,19 +81,15 @@ public class AfterKillTests
         var level = World.Start();
         var butler = level.SpawnButler(level.Cell(x, 3));
         var alice = level.SpawnPlayer(level.Cell(x + 1, 2), "Alice");
-        Plugin.HideStyle.Value = "Rooms";
-        try
-        {
-            Engine.Run(0.5f);
-            Kill(butler, alice);
-            Vector3 fell = alice.deadBody.transform.position;
-            Engine.Run(30f);
-            Assert.True(World.Logged(note));
-            Assert.False(World.Logged("Carrying the body"));
-            Assert.True(Vector3.Distance(fell, alice.deadBody.transform.position) < 0.5f);
-            Assert.Equal(x > 13, level.Doors[1].isLocked);
-        }
-        finally { Plugin.HideStyle.Value = "Bracken"; }
+        Hide("Rooms");
+        Engine.Run(0.5f);
+        Kill(butler, alice);
+        Vector3 fell = alice.deadBody.transform.position;
+        Engine.Run(30f);
+        Assert.True(World.Logged(note));
+        Assert.False(World.Logged("Carrying the body"));
+        Assert.True(Vector3.Distance(fell, alice.deadBody.transform.position) < 0.5f);
+        Assert.Equal(x > 13, level.Doors[1].isLocked);
     }
 
     // The kill wipes the victim's points and mark (a bump after she is back scores afresh), unless
@@ -121,6 +124,7 @@ public class AfterKillTests
     public void AfterKill_GivesUpWhenAttackedOrTheBodyIsTaken(string during, string why)
     {
         var level = World.Start();
+        Hide("Bracken");
         var butler = level.SpawnButler(level.Cell(4, 3));
         var alice = level.SpawnPlayer(level.Cell(5, 2), "Alice");
         var bob = level.SpawnPlayer(level.Cell(2, 1), "Bob", 1, false);
@@ -167,17 +171,13 @@ public class AfterKillTests
             "####################");
         var butler = level.SpawnButler(level.Cell(10, 3));
         var alice = level.SpawnPlayer(level.Cell(11, 4), "Alice");
-        Plugin.HideStyle.Value = "Rooms";
-        try
-        {
-            Engine.Run(0.5f);
-            Kill(butler, alice);
-            Assert.True(World.RunUntil(() => level.Doors[0].isLocked, 60f));
-            Assert.True(World.Logged("Carrying the body into a room."));
-            Assert.True(alice.deadBody.transform.position.z > 9f);
-            Assert.True(butler.transform.position.z < 8f);
-        }
-        finally { Plugin.HideStyle.Value = "Bracken"; }
+        Hide("Rooms");
+        Engine.Run(0.5f);
+        Kill(butler, alice);
+        Assert.True(World.RunUntil(() => level.Doors[0].isLocked, 60f));
+        Assert.True(World.Logged("Carrying the body into a room."));
+        Assert.True(alice.deadBody.transform.position.z > 9f);
+        Assert.True(butler.transform.position.z < 8f);
     }
 
     // The swarm from a dead Butler stays on its spot while Alice keeps 8 m off (the game's bees would come

@@ -20,7 +20,8 @@ public class JobTests
             Assert.Contains("[" + section + "]", cfg);
         Assert.Contains("NaughtyLimit = 15", cfg);
         Assert.Equal(10f, Plugin.CleanSeconds.Value);      // 50 clamps to the range's top
-        Assert.Equal("Bracken", Plugin.HideStyle.Value);    // Kitchen is not on the list
+        Assert.Equal("Rooms", Plugin.HideStyle.Value);      // Kitchen is not on the list: its first value
+        Assert.Contains("HideStyle = Rooms", File.ReadAllText(World.ConfigFile));
         Assert.Contains("CleanSeconds = 10", File.ReadAllText(World.ConfigFile));
     }
 

@@ -32,18 +32,24 @@ public class NaughtinessTests
         var level = World.Start(Closet);
         var butler = level.SpawnButler(level.Cell(19, 3));
         var alice = level.SpawnPlayer(level.Cell(17, 2), "Alice");
-        Engine.Run(1f);
-        // Alice hits him, is stalked and killed alone; he takes her far (Bracken style) to the closet.
-        butler.HitEnemy(1, alice, false, 1);
-        Assert.True(World.RunUntil(() => World.Logged("Maintenance room found"), 60f));
-        Assert.True(alice.isPlayerDead);
-        // Bob waits in the closet when he carries the body in.
-        level.SpawnPlayer(level.Cell(23, 1), "Bob", 1, false);
-        Assert.True(World.RunUntil(() => World.Logged("Bob is MARKED (saw the maintenance room)."), 20f));
-        Assert.True(World.Logged("Bob +15 (in the maintenance room) -> 15/15"));
-        Assert.Contains(Plugin.Line.WarnedMaintYoureAlsoObserved, Said());
-        Engine.Run(5f);  // while he puts the body down and locks up: no second score
-        Assert.Equal(1, World.Count("(in the maintenance room)"));
+        string was = Plugin.HideStyle.Value;
+        Plugin.HideStyle.Value = "Bracken";
+        try
+        {
+            Engine.Run(1f);
+            // Alice hits him, is stalked and killed alone; he takes her far (Bracken style) to the closet.
+            butler.HitEnemy(1, alice, false, 1);
+            Assert.True(World.RunUntil(() => World.Logged("Maintenance room found"), 60f));
+            Assert.True(alice.isPlayerDead);
+            // Bob waits in the closet when he carries the body in.
+            level.SpawnPlayer(level.Cell(23, 1), "Bob", 1, false);
+            Assert.True(World.RunUntil(() => World.Logged("Bob is MARKED (saw the maintenance room)."), 20f));
+            Assert.True(World.Logged("Bob +15 (in the maintenance room) -> 15/15"));
+            Assert.Contains(Plugin.Line.WarnedMaintYoureAlsoObserved, Said());
+            Engine.Run(5f);  // while he puts the body down and locks up: no second score
+            Assert.Equal(1, World.Count("(in the maintenance room)"));
+        }
+        finally { Plugin.HideStyle.Value = was; }
     }
 
     [Fact]

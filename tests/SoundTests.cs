@@ -36,6 +36,28 @@ public class SoundTests
         Assert.True(hum.volume > 0f);
     }
 
+    // The Murder spike (Trap's too) swells to its full loudness at its 3.2 height before it fades.
+    [Fact]
+    public void Sound_TheMurderSpikeReachesItsFullLoudness()
+    {
+        var level = World.Start();
+        var butler = level.SpawnButler(level.Cell(19, 2));
+        var alice = level.SpawnPlayer(level.Cell(15, 3), "Alice");
+        butler.transform.rotation = Quaternion.LookRotation(alice.transform.position - butler.transform.position);
+        Engine.Run(1f);
+        butler.HitEnemy(0, alice, false, 5);
+        Assert.True(World.RunUntil(() => World.Logged("Attacking Alice"), 12f));
+        var spike = Source(butler, "ProperButlerBuzzSpike");
+        float loudest = 0f, pitch = 0f;
+        for (int i = 0; i < 100 && spike.isPlaying; i++)
+        {
+            Engine.Step();
+            if (spike.volume > loudest) (loudest, pitch) = (spike.volume, spike.pitch);
+        }
+        Assert.True(loudest > 0.99f, "loudest " + loudest);
+        Assert.InRange(pitch, 3.2f * 0.96f, 3.2f * 1.04f);
+    }
+
     [Fact]
     public void Sound_VoiceFilesGoByTheLongestPrefixAndBadFilesAreRefused()
     {
