@@ -213,7 +213,7 @@ namespace ProperButler
 
                 // A body lying almost in the door plane gives no reliable side, so that door is
                 // skipped.
-                if (Mathf.Abs(Side(g, body)) < 0.5f) continue;
+                if (Mathf.Abs(Side(g, body)) < 0.6f) continue;
                 int sd = Side(g, body) >= 0f ? 1 : -1;
                 if (!SameSpace(g, sd, body, path)) continue;
                 if (!LeadsOut(g, body, path)) { why = "the nearest door only leads into a closet"; continue; }

@@ -63,6 +63,7 @@ namespace ProperButler
                     {
                         s.ActionKind = 0;
                         s.ActionBody = false;
+                        s.ActionQuiet = false;
                         return false;
                     }
 
@@ -89,6 +90,7 @@ namespace ProperButler
                     {
                         s.ActionKind = 0;
                         s.ActionBody = false;
+                        s.ActionQuiet = false;
                         return false;
                     }
 
@@ -345,8 +347,8 @@ namespace ProperButler
                 return;
             }
 
-            // The timer starts the first time the victim is found invalid. After that, zero is
-            // never written again until he locks a new door.
+            // The timer starts when the victim is first found invalid; it is zeroed again while
+            // the victim is valid.
             if (s.VictimGoneAt == 0f)
             {
                 s.VictimGoneAt = Time.time;

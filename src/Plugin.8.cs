@@ -436,7 +436,7 @@ namespace ProperButler
                 else
                 {
                     var roundDistance = FlatDistance(me, pick);
-                    Note("A colleague has the guests in hand - going on his rounds (" + roundDistance.ToString("0") + " m, deeper into the house).");
+                    Note((ColleagueBusy(butler) ? "A colleague has the guests in hand" : "Nobody else is busy") + " - going on his rounds (" + roundDistance.ToString("0") + " m, deeper into the house).");
                 }
             }
 

@@ -69,6 +69,8 @@ namespace ProperButler
                 {
                     // out of a job (murdering, dead, stunned or off the mesh): anything he is holding goes
                     s.BackingOff = false;
+                    // Dead, he never finishes the tidying: he lets go of the body and their things.
+                    if (IsHost && s.AfterKill != 0 && ((EnemyAI)__instance).isEnemyDead) EndAfterKill(__instance, s, "Stopped tidying (killed).");
                     // && binds tighter than ||, so a held loot item or a loot pile is always
                     // dropped, but carried items only while AfterKill is 0.
                     if (s.LootItem != null || s.LootPile.Count > 0 || s.CarriedItems.Count > 0 && s.AfterKill == 0) DropEverythingHeld(__instance, s);
@@ -239,7 +241,7 @@ namespace ProperButler
                     if (s.GaveUpAt.TryGetValue(id, out float gave) && t <= gave) continue;
                     if (t > newest) { newest = t; sighted = p; }
                 }
-            if (sighted == null || now - newest > FollowMemory)
+            if (sighted == null || now - newest > Mathf.Max(FollowMemory, 0.5f))
             {
                 if (s.Watching != null)
                 {

@@ -213,6 +213,7 @@ namespace ProperButler
                 butler.currentBehaviourStateIndex != 2 && Time.time - s.MurderSeenAt > StareSeconds)
             {
                 s.MurderVictim = null;
+                s.AssistKill = false;
                 victim = null;
             }
 
@@ -252,6 +253,8 @@ namespace ProperButler
                 {
                     s.ActionKind = 0;     // the killing outranks the tidying
                     s.ActionVictim = null;
+                    s.ActionBody = false;
+                    s.ActionQuiet = false;
                 }
                 WipeSlate(victim);
                 Note("Killed " + victim.playerUsername + " - tidying up.");
@@ -591,7 +594,7 @@ namespace ProperButler
                     if (!aDG.Ready) { EndAfterKill(butler, s, "Body put away."); return false; }
 
                     if (Side(aDG, me) * -s.AkSide < ThroughDistance)      // come all the way
-                    {                                                     // inside first
+                    {                                                     // out of the room first
                         WalkTo(butler, s, agent, aDG.Center + aDG.Normal * (-s.AkSide * 2.3f));
                         return true;
                     }

@@ -121,6 +121,7 @@ public class AfterKillTests : IDisposable
     [Theory]
     [InlineData("Sweeping up the blood.", "attacked")]
     [InlineData("Bracken style: carrying the body", "someone took the body")]
+    [InlineData("Bracken style: carrying the body", "killed")]
     public void AfterKill_GivesUpWhenAttackedOrTheBodyIsTaken(string during, string why)
     {
         var level = World.Start();
@@ -137,6 +138,7 @@ public class AfterKillTests : IDisposable
             Assert.True(butler.creatureAnimator.GetBool("Sweeping"));
             butler.HitEnemy(1, bob, false, 1);
         }
+        else if (why == "killed") butler.HitEnemy(100, bob, false, 1);
         else alice.deadBody.attachedTo = bob.transform;     // Bob picks the body up
         Engine.Run(0.5f);
         Assert.True(World.Logged("Stopped tidying (" + why + ")."));
@@ -148,7 +150,43 @@ public class AfterKillTests : IDisposable
             Assert.False(butler.creatureAnimator.GetBool("Sweeping"));
             Assert.Contains(StartOfRound.Instance.bloodObjectsContainer.Cast<Transform>(), t => t.gameObject.activeSelf);
         }
-        else Assert.Equal(bob.transform, alice.deadBody.attachedTo);
+        else Assert.Equal(why == "killed" ? null : bob.transform, alice.deadBody.attachedTo);   // dead, he lets go
+    }
+
+    // The kill cancels the lock he was about to put on a room with a body in it, all of it: nothing of that
+    // lock is left over for the next.
+    [Fact]
+    public void AfterKill_TheKillCancelsAPendingBodyLockWhole()
+    {
+        var level = World.Start();
+        var butler = level.SpawnButler(level.Cell(4, 3));
+        var alice = level.SpawnPlayer(level.Cell(5, 2), "Alice");
+        var s = World.State(butler);
+        Engine.Run(0.5f);
+        s.ActionBody = s.ActionQuiet = true;
+        s.ActionDoor = level.Doors[1];
+        s.ActionAt = Time.time + 60f;
+        s.ActionKind = 3;
+        Kill(butler, alice);
+        Assert.Equal(0, s.ActionKind);
+        Assert.False(s.ActionBody || s.ActionQuiet);
+    }
+
+    // Rooms style: a body that fell 0.55 m inside the east door lies in the doorway, not in that room, and is
+    // not fetched off anywhere.
+    [Fact]
+    public void AfterKill_RoomsStyleLeavesABodyInTheDoorwayWhereItFell()
+    {
+        var level = World.Start();
+        var butler = level.SpawnButler(level.Cell(17, 3));
+        var alice = level.SpawnPlayer(new Vector3(14.05f, 0f, 2.5f), "Alice");
+        Hide("Rooms");
+        Engine.Run(0.5f);
+        Kill(butler, alice);
+        Vector3 fell = alice.deadBody.transform.position;
+        Engine.Run(30f);
+        Assert.False(World.Logged("The body slipped out of the room"));
+        Assert.True(Vector3.Distance(fell, alice.deadBody.transform.position) < 0.5f);
     }
 
     // Rooms style in an open hall: he carries the body into the small room off it and locks it.

@@ -40,7 +40,7 @@ public class DoorTests
     }
 
     // Alice hits him (marked), opens the east door and walks in to the spot, then the test goes on.
-    static void Trap(Vector3 to, Action<LevelBuilder, ButlerEnemyAI, PlayerControllerB, DoorLock> then)
+    static void Trap(Vector3 to, Action<LevelBuilder, ButlerEnemyAI, PlayerControllerB, DoorLock> then, Action<LevelBuilder, ButlerEnemyAI> first = null)
     {
         var level = World.Start();
         var butler = level.SpawnButler(level.Cell(9, 2));
@@ -50,6 +50,7 @@ public class DoorTests
         Plugin.NoMurder.Value = true;   // she is alone with him: no attack in these tests
         try
         {
+            first?.Invoke(level, butler);
             Engine.Run(0.5f);
             butler.HitEnemy(1, alice, true, 1);
             Engine.Run(0.5f);
@@ -79,6 +80,25 @@ public class DoorTests
             alice.transform.position = level.Cell(1, 1);
             Assert.True(World.RunUntil(() => !door.isLocked, 3f));
             Assert.True(World.Logged("Unlocked a door."));
+        });
+
+    // Before she comes, he meant to lock a body in behind the west door, but it was locked already: that
+    // lock ends there, and the trap after it is announced as any other.
+    [Fact]
+    public void Trap_ABodyLockThatEndsEarlyLeavesTheNextTrapItsLine() =>
+        Trap(new Vector3(17f, 0f, 3.5f), (level, butler, alice, door) =>
+        {
+            Assert.True(World.RunUntil(() => World.Logged("Locked the door - alone with Alice."), 5f));
+            Assert.Contains(NetworkManager.Singleton.CustomMessagingManager.Sent,
+                m => m.Name == "ProperButler.Say" && BitConverter.ToInt32(m.Data, 8) == (int)Plugin.Line.Trap);
+        }, (level, butler) =>
+        {
+            var west = level.Doors.Single(d => d.transform.position.x < 10);
+            west.LockDoor();
+            var s = World.State(butler);
+            s.ActionBody = s.ActionQuiet = true;
+            s.ActionDoor = west;
+            s.ActionKind = 3;
         });
 
     [Fact]

@@ -1,7 +1,6 @@
 // Jobs 8, 9, 10 and 14 of ../shared/JOBS.md: stalking, the murder rules, joining an attack, waiting at the exit.
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using ProperButler;
 using Unity.Netcode;
@@ -60,7 +59,7 @@ public class MurderTests
             // Bob comes within WitnessRange of her.
             level.SpawnPlayer(level.Cell(10, 2), "Bob", 1, false);
             Assert.True(World.RunUntil(() => World.Logged("Bob is a witness - no attack."), 1f));
-            Assert.False(State(butler).MurderReady);
+            Assert.False(World.State(butler).MurderReady);
         }
         finally { Plugin.NoMurder.Value = noMurder; }
     }
@@ -143,10 +142,37 @@ public class MurderTests
         Assert.True(World.RunUntil(() => near.currentBehaviourStateIndex == 2, 0.6f));   // one AssistPoll
         Assert.True(World.Logged("Another Butler joins the attack on Alice ("));
         Assert.Same(alice, near.targetPlayer);
-        Assert.Contains((int)alice.playerClientId, State(near).Marked);
-        Assert.Equal(Plugin.NaughtyLimit.Value, State(near).Score[(int)alice.playerClientId]);
+        Assert.Contains((int)alice.playerClientId, World.State(near).Marked);
+        Assert.Equal(Plugin.NaughtyLimit.Value, World.State(near).Score[(int)alice.playerClientId]);
         Assert.Equal(0, far.currentBehaviourStateIndex);
-        Assert.DoesNotContain((int)alice.playerClientId, State(far).Marked);
+        Assert.DoesNotContain((int)alice.playerClientId, World.State(far).Marked);
+    }
+
+    // Alice gets away from the two of them; later Bob hits the one who joined and is stabbed: that kill is his
+    // own to tidy, not a colleague's.
+    [Fact]
+    public void Joining_AJoinerWhoseVictimGotAwayTidiesHisOwnNextKill()
+    {
+        var level = World.Start(Long);
+        var alice = level.SpawnPlayer(level.Cell(20, 2), "Alice");
+        var leader = level.SpawnButler(level.Cell(30, 2));
+        var near = level.SpawnButler(level.Cell(8, 2));
+        Engine.Run(0.2f);
+        leader.HitEnemy(0, alice, false, 5);
+        leader.targetPlayer = alice;
+        leader.SwitchToBehaviourState(2);
+        Assert.True(World.RunUntil(() => near.currentBehaviourStateIndex == 2, 0.6f));
+        Leave(alice, level.Cell(20, 2));
+        leader.SwitchToBehaviourState(0);
+        near.SwitchToBehaviourState(0);
+        Engine.Run(5f);
+        var bob = level.SpawnPlayer(level.Cell(9, 2), "Bob", 1, false);
+        Engine.Run(0.5f);
+        near.HitEnemy(1, bob, false, 1);
+        near.targetPlayer = bob;
+        near.SwitchToBehaviourState(2);
+        Assert.True(World.RunUntil(() => bob.isPlayerDead, 10f));
+        Assert.True(World.RunUntil(() => World.Logged("Killed Bob - tidying up."), 1f));
     }
 
     [Fact]
@@ -172,12 +198,12 @@ public class MurderTests
             alice.transform.position = level.Cell(1, 1);
             alice.isInsideFactory = true;
             Assert.True(World.RunUntil(() => World.Logged("Stalking Alice."), 1f));
-            Assert.Null(State(butler).ExitWaitTarget);
+            Assert.Null(World.State(butler).ExitWaitTarget);
 
             // She leaves again and stays out: he gives up after ExitWaitSeconds, the mark kept.
             Leave(alice, level.Cell(1, 1));
             Assert.True(World.RunUntil(() => World.Logged("Gave up waiting for Alice"), 8f));
-            Assert.Contains((int)alice.playerClientId, State(butler).Marked);
+            Assert.Contains((int)alice.playerClientId, World.State(butler).Marked);
         }
         finally { Plugin.ExitWaitSeconds.Value = wait; }
     }
@@ -193,11 +219,6 @@ public class MurderTests
     };
 
     static readonly FieldInfo Berserk = typeof(ButlerEnemyAI).GetField("berserkTimer", BindingFlags.NonPublic | BindingFlags.Instance);
-
-    static ButlerState State(ButlerEnemyAI b)
-    {
-        return World.Table<ConditionalWeakTable<ButlerEnemyAI, ButlerState>>("Butlers").GetOrCreateValue(b);
-    }
 
     // The player walks to the exit over frames at 4 m/s and goes out through it.
     static void Leave(PlayerControllerB p, Vector3 exit)

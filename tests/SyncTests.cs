@@ -88,7 +88,7 @@ public class SyncTests
         Engine.Run(1f);
         bob.DamagePlayer(100);                 // a body and a stain
         var stain = StartOfRound.Instance.bloodObjectsContainer.Cast<Transform>().First().gameObject;
-        var state = World.Table<System.Runtime.CompilerServices.ConditionalWeakTable<ButlerEnemyAI, ButlerState>>("Butlers").GetOrCreateValue(butler);
+        var state = World.State(butler);
         Host("LockHalf", door);
         Host("CleanEverywhere", stain.transform.position);
         Host("SendItem", butler, cup, 0, true, cup.transform.position);

@@ -135,6 +135,7 @@ public class WatchingTests
     [Theory]
     [InlineData(40f, false)]
     [InlineData(1f, true)]
+    [InlineData(0f, true)]
     public void Watching_GivesUpAfterFollowMemorySeconds(float memory, bool lost)
     {
         var level = World.Start(Closet);
@@ -146,6 +147,7 @@ public class WatchingTests
             var alice = level.SpawnPlayer(level.Cell(8, 3), "Alice");
             var door = level.Doors[0];
             Engine.Run(2f);
+            Assert.False(World.Logged("Lost track of the players"));   // in plain view, even with 0 s
             door.OpenOrCloseDoor(alice);
             Walk(alice, level, 9, 13, 3);
             door.OpenOrCloseDoor(alice);
@@ -205,6 +207,7 @@ public class WatchingTests
             Vector3 start = butler.transform.position;
             Engine.Run(3f);
             Assert.Equal(rounds, World.Logged("going on his rounds"));
+            Assert.False(World.Logged("A colleague has the guests in hand"));   // he has none
             Assert.Equal(rounds, Flat(start, butler.transform.position) > 5f);
         }
         finally { Plugin.ActivePatrol.Value = oldActive; Plugin.PatrolWhenAlone.Value = oldAlone; }

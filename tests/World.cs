@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Logging;
 using ProperButler;
@@ -67,6 +68,10 @@ static class World
     // One of the plug-in's own static tables.
     public static T Table<T>(string name) =>
         (T)typeof(Plugin).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
+    // What the plug-in remembers of one Butler.
+    public static ButlerState State(ButlerEnemyAI b) =>
+        Table<ConditionalWeakTable<ButlerEnemyAI, ButlerState>>("Butlers").GetOrCreateValue(b);
 
     // Walks a player (or anything) to a spot in even steps, one a frame (0.08 m a frame is 4 m/s).
     public static void Walk(Component p, Vector3 to, float metresPerFrame = 0.08f)
