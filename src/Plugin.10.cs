@@ -336,8 +336,8 @@ namespace ProperButler
                     continue;
                 DoorGeo g = GetGeo(d);
                 // Doors locked from the start of the level are not his doing and never count as
-                // shutting him in.
-                if (!g.Ready || g.StartLocked) continue;
+                // shutting him in, unless a Butler has since locked one as a trap.
+                if (!g.Ready || (g.StartLocked && !Traps.ContainsKey(d))) continue;
                 if (Mathf.Abs(g.Center.y - me.y) > 2.5f) continue;
                 float dist = FlatDistance(me, g.Center);
                 if (dist >= best) continue;
@@ -532,9 +532,10 @@ namespace ProperButler
                 if (s.ChatLeader)
                 {
                     ChatLines(butler, s, other, o, t);
-                    // Done once it has both run its course and finished speaking (never longer than 25s).
+                    // Done once it has both run its course and finished speaking (never longer than 25s,
+                    // or ChatSeconds when that is longer).
                     if ((t >= ChatSeconds.Value && s.ChatStep >= 4 && now >= s.ChatNextLineAt) ||
-                        t >= 25f)
+                        t >= Mathf.Max(25f, ChatSeconds.Value))
                         EndChat(butler, s, other, o, finished: true);
                 }
                 return true;

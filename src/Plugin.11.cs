@@ -85,6 +85,9 @@ public partial class Plugin : BaseUnityPlugin
         if (butler.currentBehaviourStateIndex == 2 && !butler.isEnemyDead && target != null && !target.isPlayerDead)
         {
             float mine = Vector3.Distance(butler.transform.position, target.transform.position);
+            // Only the host's polls keep the list; a client's peer, which drives the attackers of
+            // its own player, fills it here.
+            if (!IsHost) RefreshButlers();
             foreach (var other in AliveButlers)
             {
                 if (other == null || other == butler || other.isEnemyDead || other.currentBehaviourStateIndex != 2 || other.targetPlayer != target) continue;
@@ -125,7 +128,7 @@ public partial class Plugin : BaseUnityPlugin
     // points; every 0.25 s.
     private static void MaintPoll()
     {
-        if (Time.time < NextMaintPoll || SharedMaintDoor == null || MaintenancePoints.Value <= 0) return;
+        if (Time.time < NextMaintPoll || SharedMaintDoor == null) return;
         NextMaintPoll = Time.time + 0.25f;
         var round = StartOfRound.Instance;
         if (round == null) return;

@@ -511,7 +511,7 @@ namespace ProperButler
                     {
                         DoorGeo aG = GetGeo(s.AkDoor);
                         // Body already in the room -> skip the round trip and lock up.
-                        if (aG.Ready && Side(aG, part.position) * s.AkSide > 0.5f &&
+                        if (aG.Ready && Side(aG, part.position) * s.AkSide >= 0.6f &&
                             FlatDistance(part.position, aG.Center) < 9f)
                         {
                             s.AfterKill = AkLeave;

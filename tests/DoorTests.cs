@@ -2,6 +2,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using ProperButler;
 using Unity.Netcode;
@@ -206,8 +207,11 @@ public class DoorTests
         Assert.False(b.GetComponent<NavMeshObstacle>().carving);
     }
 
-    [Fact]
-    public void LockedIn_WaitsOutAColleaguesTrapThenLetsHimselfOut() =>
+    // The same when the door was locked as the level began (seen so first) and a player's key opened it.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void LockedIn_WaitsOutAColleaguesTrapThenLetsHimselfOut(bool startLocked) =>
         Trap(new Vector3(19f, 0f, 1.5f), (level, trapper, alice, door) =>
         {
             Assert.True(World.RunUntil(() => door.isLocked, 5f));
@@ -218,6 +222,14 @@ public class DoorTests
             Assert.True(door.isLocked);
             Assert.True(World.RunUntil(() => !door.isLocked, 15f));
             Assert.True(World.Logged("Waited long enough - letting himself out of a colleague's trap."));
+        }, (level, trapper) =>
+        {
+            if (!startLocked) return;
+            var door = level.Doors.Single(d => d.transform.position.x > 10);
+            door.LockDoor();
+            World.Table<ConditionalWeakTable<DoorLock, DoorGeo>>("Geo").Remove(door);
+            Engine.Run(0.5f);
+            door.UnlockDoor();
         });
 
     [Fact]

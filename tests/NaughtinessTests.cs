@@ -52,8 +52,11 @@ public class NaughtinessTests
         finally { Plugin.HideStyle.Value = was; }
     }
 
-    [Fact]
-    public void Maintenance_SeenAgainOnlyAfter20SecondsThenMarked()
+    // With 0 points he still remarks on it, and marks nobody.
+    [Theory]
+    [InlineData(10)]
+    [InlineData(0)]
+    public void Maintenance_SeenAgainOnlyAfter20SecondsThenMarked(int points)
     {
         var level = World.Start(Closet);
         var door = level.Doors.First(d => d.transform.position.x > 20f);
@@ -66,16 +69,17 @@ public class NaughtinessTests
         int was = Plugin.MaintenancePoints.Value;
         try
         {
-            Plugin.MaintenancePoints.Value = 10;
+            Plugin.MaintenancePoints.Value = points;
             level.SpawnButler(level.Cell(23, 3));
             level.SpawnPlayer(inside, "Bob");
-            Assert.True(World.RunUntil(() => World.Logged("Bob +10 (in the maintenance room) -> 10/15"), 2f));
+            Assert.True(World.RunUntil(() => World.Logged($"Bob +{points} (in the maintenance room) -> {points}/15"), 2f));
             Assert.Contains(Plugin.Line.WarnedMaint, Said());
             float first = Time.time;
             // Seen all along, he scores again only after 20 s, and that marks.
-            Assert.True(World.RunUntil(() => World.Logged("-> 20/15"), 25f));
+            Assert.True(World.RunUntil(() => World.Count("(in the maintenance room)") == 2, 25f));
             Assert.InRange(Time.time - first, 20f, 21f);
-            Assert.True(World.Logged("Bob is MARKED (saw the maintenance room)."));
+            Assert.True(World.Logged($"-> {2 * points}/15"));
+            Assert.Equal(points > 0, World.Logged("Bob is MARKED (saw the maintenance room)."));
             Assert.Equal(2, Said().Count(l => l == Plugin.Line.WarnedMaint));
         }
         finally { Plugin.MaintenancePoints.Value = was; }

@@ -2,6 +2,7 @@
 using System.Linq;
 using GameNetcodeStuff;
 using ProperButler;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
@@ -234,6 +235,26 @@ public class WatchingTests
         finally { Plugin.ShowRemarks.Value = old; }
     }
 
+    // A chat lasts ChatSeconds, also past 25 s.
+    [Fact]
+    public void Chat_LastsChatSeconds()
+    {
+        var level = World.Start();
+        float old = Plugin.ChatSeconds.Value;
+        try
+        {
+            Plugin.ChatSeconds.Value = 40f;
+            level.SpawnButler(level.Cell(2, 2));
+            level.SpawnButler(level.Cell(5, 3));
+            level.SpawnPlayer(level.Cell(15, 3), "Alice");
+            Assert.True(World.RunUntil(() => World.Logged("Two Butlers stop for a chat."), 30f));
+            float start = Time.time;
+            Assert.True(World.RunUntil(() => World.Logged("The chat is over - back to it."), 60f));
+            Assert.InRange(Time.time - start, 40f, 42f);
+        }
+        finally { Plugin.ChatSeconds.Value = old; }
+    }
+
     // One had only warned Alice, the other had marked her: afterwards each knows both.
     [Fact]
     public void Chat_NotesAreComparedBothWays()
@@ -310,6 +331,16 @@ public class WatchingTests
         Engine.Step();
         Assert.Equal(50, far.agent.avoidancePriority);
         Assert.Equal(ObstacleAvoidanceType.HighQualityObstacleAvoidance, far.agent.obstacleAvoidanceType);
+    }
+
+    // On the peer of a client, which drives the attackers when she is its player, the farther one gives way too.
+    [Fact]
+    public void GivingWay_AlsoOnAClientsPeer()
+    {
+        var level = World.Start(Hall);
+        NetworkManager.StartClient(1, NetworkManager.Singleton);
+        var (_, far, _) = Attack(level, level.Cell(6, 4), level.Cell(8, 4), level.Cell(3, 4));
+        Assert.True(World.RunUntil(() => Yields(far), 1f));
     }
 
     // Equally far from Alice: nobody gives way while they are more than 4 m apart, then exactly one.
