@@ -569,9 +569,14 @@ namespace ProperButler
                     continue;
                 }
                 // The fight ends when he is gone or dead or the bug is more than 25 units away;
-                // its anger is cleared so it stops coming at him.
+                // its anger is cleared so it stops coming at him, and his knife goes away unless he
+                // is out hunting a bug.
                 if (victim == null || victim.isEnemyDead || Vector3.Distance(bug.transform.position, victim.transform.position) > 25f)
-                { dead.Add(bug); bug.angryTimer = 0f; continue; }
+                {
+                    dead.Add(bug); bug.angryTimer = 0f;
+                    if (victim != null && !victim.isEnemyDead && Butlers.GetOrCreateValue(victim).HuntBug == null) SetBugKnife(victim, Butlers.GetOrCreateValue(victim), false);
+                    continue;
+                }
                 // Topped up on every poll so the anger never runs out mid-fight; 3 is a floor, not
                 // a reset.
                 if (bug.angryTimer < 3f) bug.angryTimer = 3f;

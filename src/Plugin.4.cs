@@ -113,6 +113,7 @@ namespace ProperButler
                     return new BuzzStyle(1.2f, 0.35f, VoiceLoudness, 0.3f, 0f);
                 case Line.Noise: case Line.Lockpick: case Line.LootKept: case Line.Bug:
                 case Line.Intruder: case Line.IntruderBody: case Line.Hit:
+                case Line.WarnedMaint: case Line.WarnedMaintYoureAlsoObserved:
                     return new BuzzStyle(1.6f, 1.0f, 1.6f, 0.03f, 11f);
                 case Line.Marked:
                     return new BuzzStyle(2.6f, 1.0f, 1.75f, 0.03f, PatrolAvoidGuest);

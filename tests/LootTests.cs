@@ -74,6 +74,31 @@ public class LootTests
         Assert.True(World.Logged("Maintenance room found"));
     }
 
+    // A bug he jabs while busy stalking Alice gets more than 25 m away: the fight is over, and his knife goes
+    // away with it.
+    [Fact]
+    public void Bugs_TheKnifeGoesAwayWhenABugFightEndsWithoutItsDeath()
+    {
+        var level = World.Start(
+            "##################################",
+            "#................................#",
+            "#................................#",
+            "#................................#",
+            "##################################");
+        var butler = level.SpawnButler(level.Cell(5, 2));
+        var bug = level.SpawnBug(level.Cell(4, 1));
+        bug.enemyHP = 100;
+        Assert.True(World.RunUntil(() => World.Logged("The bug turns on him!"), 5f));
+        var alice = level.SpawnPlayer(level.Cell(7, 2), "Alice");
+        butler.HitEnemy(0, alice, false, 5);
+        Assert.True(World.RunUntil(() => World.Logged("Stalking Alice."), 2f));
+        Engine.Run(1.5f);
+        Assert.True(World.State(butler).BugKnife);
+        bug.transform.position = level.Cell(32, 3);
+        Engine.Run(1f);
+        Assert.False(World.State(butler).BugKnife);
+    }
+
     [Fact]
     public void Bugs_JabsAndBitesDoTheSetDamageAtTheSetGap()
     {

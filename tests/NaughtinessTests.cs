@@ -70,11 +70,16 @@ public class NaughtinessTests
         try
         {
             Plugin.MaintenancePoints.Value = points;
-            level.SpawnButler(level.Cell(23, 3));
+            var butler = level.SpawnButler(level.Cell(23, 3));
             level.SpawnPlayer(inside, "Bob");
             Assert.True(World.RunUntil(() => World.Logged($"Bob +{points} (in the maintenance room) -> {points}/15"), 2f));
             Assert.Contains(Plugin.Line.WarnedMaint, Said());
             float first = Time.time;
+            // A warning: a full spike of the buzz, not a chat's murmur.
+            var spike = butler.transform.Find("ProperButlerBuzzSpike").GetComponent<AudioSource>();
+            float loudest = 0f;
+            for (int i = 0; i < 100 && spike.isPlaying; i++) { Engine.Step(); loudest = Mathf.Max(loudest, spike.volume); }
+            Assert.True(loudest > 0.99f, "loudest " + loudest);
             // Seen all along, he scores again only after 20 s, and that marks.
             Assert.True(World.RunUntil(() => World.Count("(in the maintenance room)") == 2, 25f));
             Assert.InRange(Time.time - first, 20f, 21f);
