@@ -231,7 +231,7 @@ namespace ProperButler
             bool going = agent.hasPath && !agent.isStopped &&
                          agent.remainingDistance > 1.2f && agent.speed > DoorActionTime &&
                          s.ActionKind == 0;          // waiting to do a door of his own is not being stuck
-            if (!going || s.AfterKill == 2)
+            if (!going || s.AfterKill == AkClean)
             {
                 s.StuckSince = 0f;
                 s.StuckPos = me;
@@ -756,8 +756,8 @@ namespace ProperButler
                 if (p == null) continue;
                 // Scores are read from the first Butler's notes, which match the second's after
                 // the merge.
-                float s = sa.Score.TryGetValue(id, out float v1) ? v1 : 0f;
-                Note("  " + (p.playerUsername) + ": " + s.ToString("0")
+                float score = sa.Score.TryGetValue(id, out float v) ? v : 0f;
+                Note("  " + (p.playerUsername) + ": " + score.ToString("0")
                      + "/" + (NaughtyLimit.Value).ToString()
                      + (sa.Marked.Contains(id) ? " (marked)" : ""));
             }

@@ -35,8 +35,8 @@ namespace ProperButler
             NavMeshPath path = new NavMeshPath();
             NavMeshPath exitPath = new NavMeshPath();
             int bestExits = 0;
-            float bestArea = 0f, bestRemark = 0f;
-            int rejClosed = 0, rejHeight = 0, rejNoSpot = 0, rejRemark = 0, rejFar = 0, rejNoPath = 0;
+            float bestArea = 0f, bestWalk = 0f;
+            int rejLocked = 0, rejHeight = 0, rejNoSpot = 0, rejPlayers = 0, rejFar = 0, rejNoPath = 0;
             int rejCloset = 0, rejHall = 0;
             HashSet<DoorLock> seenBases = new HashSet<DoorLock>();
             // Candidates sorted by walking length - the exit test (a NavMesh path
@@ -52,13 +52,13 @@ namespace ProperButler
                 if (twin != null) seenBases.Add(twin);
 
                 DoorGeo g = GetGeo(d);
-                if (!g.Ready || g.StartLocked) { rejClosed++; continue; }
+                if (!g.Ready || g.StartLocked) { rejLocked++; continue; }
                 if (Mathf.Abs(g.Center.y - from.y) > 5f) { rejHeight++; continue; }
 
                 bool mine = s.MyLocks.Contains(d) || (twin != null && s.MyLocks.Contains(twin));
                 // A locked doorway is allowed only when the butler holds the lock on the door or
                 // on its twin.
-                if ((d.isLocked || (twin != null && twin.isLocked)) && !mine) { rejClosed++; continue; }
+                if ((d.isLocked || (twin != null && twin.isLocked)) && !mine) { rejLocked++; continue; }
 
                 foreach (int sd in new[] { 1, -1 })
                 {
@@ -70,7 +70,7 @@ namespace ProperButler
                     if (!SameSpace(g, sd, inside, path)) { rejNoSpot++; continue; }
 
                     // A player within 10 m of the drop spot would see it, so the spot is rejected.
-                    if (AnyPlayerNear(inside, 10f)) { rejRemark++; continue; }
+                    if (AnyPlayerNear(inside, 10f)) { rejPlayers++; continue; }
 
                     if (!NavMesh.CalculatePath(from, inside, NavMesh.AllAreas, path) ||
                         path.status != NavMeshPathStatus.PathComplete) { rejNoPath++; continue; }
@@ -109,27 +109,27 @@ namespace ProperButler
                 // Lower is better. Example: a 20 m walk, no other doors, room size 4 and the exit
                 // 80 m away (capped to 60) gives 20 + 0 + 10 - 15 = 15. Past 60 m from the exit
                 // there is no further bonus.
-                float gain = walk + exits * 25f + Mathf.Max(0f, area - 3f) * 10f - exitDist * 0.25f;
-                if (gain < best)
+                float cost = walk + exits * 25f + Mathf.Max(0f, area - 3f) * 10f - exitDist * 0.25f;
+                if (cost < best)
                 {
-                    best = gain;
+                    best = cost;
                     door = d;
                     side = sd;
                     drop = inside;
                     bestExits = exits;
                     bestArea = area;
-                    bestRemark = walk;
+                    bestWalk = walk;
                 }
             }
 
             if (door != null)
             {
-                Note("Chose a room " + bestRemark.ToString("0") + " m away (" + bestExits +
+                Note("Chose a room " + bestWalk.ToString("0") + " m away (" + bestExits +
                     " other door(s), room size " + bestArea.ToString("0.0") + " m).");
                 return true;
             }
-            string why = "locked " + rejClosed + ", other floor " + rejHeight + ", no spot inside " + rejNoSpot +
-                ", players near " + rejRemark + ", no path " + rejNoPath + ", too far " + rejFar +
+            string why = "locked " + rejLocked + ", other floor " + rejHeight + ", no spot inside " + rejNoSpot +
+                ", players near " + rejPlayers + ", no path " + rejNoPath + ", too far " + rejFar +
                 ", closet " + rejCloset + ", hall " + rejHall;
             Note("No room found (" + why + ") - looking for a quiet corner instead.");
 
@@ -581,7 +581,7 @@ namespace ProperButler
             GameObject go = new GameObject("ProperButlerCarry");
             go.transform.SetParent(butler.transform, false);
             go.transform.localPosition = new Vector3(0.3f, 1.1f, ItemLoudness);
-            return anchor = go.transform;
+            return go.transform;
         }
 
         // --- carry multiplayer sync ---

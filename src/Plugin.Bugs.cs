@@ -574,7 +574,7 @@ namespace ProperButler
                 if (victim == null || victim.isEnemyDead || Vector3.Distance(bug.transform.position, victim.transform.position) > 25f)
                 {
                     dead.Add(bug); bug.angryTimer = 0f;
-                    if (victim != null && !victim.isEnemyDead && s0(victim).HuntBug == null) SetBugKnife(victim, s0(victim), false);
+                    if (victim != null && !victim.isEnemyDead && StateOf(victim).HuntBug == null) SetBugKnife(victim, StateOf(victim), false);
                     continue;
                 }
                 // Topped up on every poll so the anger never runs out mid-fight; 3 is a floor, not

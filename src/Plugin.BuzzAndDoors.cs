@@ -27,8 +27,8 @@ namespace ProperButler
                 // must match the reads in OnSwat.
                 using (var w = new FastBufferWriter(32, Unity.Collections.Allocator.Temp))
                 {
-                    ulong owner = butler.NetworkObjectId;
-                    w.WriteValueSafe(in owner);
+                    ulong butlerId = butler.NetworkObjectId;
+                    w.WriteValueSafe(in butlerId);
                     w.WriteValueSafe(in kind);
                     // 0 stands for "no bug". OnSwat treats 0 the same way.
                     ulong bugId = bug != null ? bug.NetworkObjectId : 0UL;
@@ -42,10 +42,10 @@ namespace ProperButler
         {
             // Only the server's messages are acted on, so a client cannot trigger swats on others.
             if (sender != NetworkManager.ServerClientId) { return; }
-            reader.ReadValueSafe(out ulong butlerOwner);
+            reader.ReadValueSafe(out ulong butlerId);
             reader.ReadValueSafe(out int kind);
             reader.ReadValueSafe(out ulong bugId);
-            var butler = ButlerById(butlerOwner);
+            var butler = ButlerById(butlerId);
             // A butler id that is no longer known is dropped silently. A bug that cannot be found
             // is passed on as null.
             if (butler == null) { return; }
@@ -151,7 +151,7 @@ namespace ProperButler
             {
                 if (Whispers.Count > 0)
                 {
-                    // Math.Abs allows a negative version. Because the files are sorted on load, a
+                    // Mathf.Abs allows a negative version. Because the files are sorted on load, a
                     // given version picks the same file on every machine that has the same
                     // whispers.
                     PlayClip(butler, Whispers[Mathf.Abs(version) % Whispers.Count], 1f);
@@ -324,23 +324,23 @@ namespace ProperButler
                     // A marked player always reads 1. Otherwise heat is score over limit, with the
                     // limit floored at 1 so a zero limit cannot divide by zero. For example, score
                     // 3 with limit 6 gives 0.5.
-                    float t = bs.Marked.Contains(id) ? 1f
+                    float heat = bs.Marked.Contains(id) ? 1f
                         : Mathf.Clamp01((bs.Score.TryGetValue(id, out var score) ? score : 0f) / Mathf.Max(1f, NaughtyLimit.Value));
                     // The key packs the butler id shifted left 8 bits with the player id in the
                     // low 8 bits. It stays unique only while player ids are below 256.
                     long key = ((long)b.NetworkObjectId << 8) | (uint)id;
                     // The 0.01 tolerance matches the hum's silence threshold in BuzzUpdate, so
                     // changes smaller than that are never sent.
-                    if (HeatSent.TryGetValue(key, out var prev) && Mathf.Abs(prev - t) < 0.01f) { continue; }
-                    HeatSent[key] = t;
+                    if (HeatSent.TryGetValue(key, out var prev) && Mathf.Abs(prev - heat) < 0.01f) { continue; }
+                    HeatSent[key] = heat;
                     // The local player needs no message and writes its own heat directly. HeatSent
                     // is still recorded above, so it is not rewritten every poll.
-                    if (p == LocalPlayer) { LocalHeat[b.NetworkObjectId] = t; continue; }
+                    if (p == LocalPlayer) { LocalHeat[b.NetworkObjectId] = heat; continue; }
                     using (var w = new FastBufferWriter(16, Unity.Collections.Allocator.Temp))
                     {
-                        ulong owner = b.NetworkObjectId;
-                        w.WriteValueSafe(in owner);
-                        w.WriteValueSafe(in t);
+                        ulong butlerId = b.NetworkObjectId;
+                        w.WriteValueSafe(in butlerId);
+                        w.WriteValueSafe(in heat);
                         // This uses actualClientId, the network client id, rather than
                         // playerClientId, which is the player slot used in the key.
                         nm.CustomMessagingManager.SendNamedMessage(HeatMsg, p.actualClientId, w, NetworkDelivery.Reliable);
@@ -354,9 +354,9 @@ namespace ProperButler
             // Heat is stored per butler id exactly as received. The host sends values already
             // clamped to 0..1.
             if (sender != NetworkManager.ServerClientId) { return; }
-            reader.ReadValueSafe(out ulong owner);
+            reader.ReadValueSafe(out ulong butlerId);
             reader.ReadValueSafe(out float heat);
-            LocalHeat[owner] = heat;
+            LocalHeat[butlerId] = heat;
         }
 
         static void ResetBuzz()
@@ -439,8 +439,8 @@ namespace ProperButler
                 if (client == nm.LocalClientId) { continue; }
                 using (var w = new FastBufferWriter(16, Unity.Collections.Allocator.Temp))
                 {
-                    ulong owner = butler.NetworkObjectId;
-                    w.WriteValueSafe(in owner);
+                    ulong butlerId = butler.NetworkObjectId;
+                    w.WriteValueSafe(in butlerId);
                     int hp = ButlerHealth.Value;
                     w.WriteValueSafe(in hp);
                     nm.CustomMessagingManager.SendNamedMessage(HealthMsg, client, w, NetworkDelivery.Reliable);
@@ -452,9 +452,9 @@ namespace ProperButler
         static void OnHealth(ulong sender, FastBufferReader reader)
         {
             if (sender != NetworkManager.ServerClientId) { return; }
-            reader.ReadValueSafe(out ulong owner);
+            reader.ReadValueSafe(out ulong butlerId);
             reader.ReadValueSafe(out int hp);
-            var butler = ButlerById(owner);
+            var butler = ButlerById(butlerId);
             if (butler == null) { return; }
             butler.enemyHP = hp;
             Butlers.GetOrCreateValue(butler).HealthSet = true;

@@ -442,22 +442,22 @@ namespace ProperButler
                 Note("Going to close a door someone left open.");
             }
 
-            DoorLock d2 = s.ChoreDoor;
-            DoorGeo g2 = GetGeo(d2);
+            DoorLock door = s.ChoreDoor;
+            DoorGeo geo = GetGeo(door);
 
             // Drop the chore once the door is shut, locked, in use, or it is taking too long.
-            if (d2 == null || !AnyOpen(d2) || d2.isLocked || !g2.Ready || now - s.ChoreStart > 8f
-                || AnyPlayerNear(g2.Center, ThroughDistance) || BetweenUs(s, g2, me))
+            if (door == null || !AnyOpen(door) || door.isLocked || !geo.Ready || now - s.ChoreStart > 8f
+                || AnyPlayerNear(geo.Center, ThroughDistance) || BetweenUs(s, geo, me))
             {
                 s.ChoreDoor = null;
                 return false;
             }
 
-            float side = Side(g2, me) >= 0f ? 1f : -1f;
-            Vector3 spot = g2.Center + g2.Normal * (side * ThroughDistance);
+            float side = Side(geo, me) >= 0f ? 1f : -1f;
+            Vector3 spot = geo.Center + geo.Normal * (side * ThroughDistance);
             // He counts as arrived within StalkSpace of the standing spot or 1.6 m of the door
             // centre.
-            if (FlatDistance(me, spot) > StalkSpace && FlatDistance(me, g2.Center) > 1.6f)
+            if (FlatDistance(me, spot) > StalkSpace && FlatDistance(me, geo.Center) > 1.6f)
             {
                 WalkBriskly(butler, agent);
                 if (now >= s.NextChorePath)
@@ -474,7 +474,7 @@ namespace ProperButler
 
             // At the door: pause, then swing it shut - through the same safe stepper as his locks.
             s.ChoreDoor = null;
-            StartAction(s, 1, d2);
+            StartAction(s, 1, door);
             Note("Closing a door someone left open.");
             return true;
         }
@@ -772,21 +772,21 @@ namespace ProperButler
                 return true;                     // gone straight for the next one
             }
 
-            GrabbableObject it2 = s.LootItem;
+            GrabbableObject item = s.LootItem;
 
             // Heading for a spotted piece: give up if it is no longer loot, taken, or he is busy.
-            if (it2 != null)
+            if (item != null)
             {
                 // He gives up after 60 s, or once the piece loses its home or is picked up.
-                if (!LootHome.ContainsKey(it2) || busy || Time.time - s.LootStart > 60f
-                    || it2.isHeld || it2.isHeldByEnemy)
+                if (!LootHome.ContainsKey(item) || busy || Time.time - s.LootStart > 60f
+                    || item.isHeld || item.isHeldByEnemy)
                 {
                     s.LootItem = null;
-                    Note("Left the " + ItemName(it2) + " be.");
+                    Note("Left the " + ItemName(item) + " be.");
                     return false;
                 }
 
-                Vector3 c = it2.transform.position;
+                Vector3 c = item.transform.position;
                 if (FlatDistance(me, c) > 1.3f || Mathf.Abs(me.y - c.y) > 2.5f)
                 {
                     WalkTo(butler, s, agent, c);
@@ -794,8 +794,8 @@ namespace ProperButler
                 }
 
                 // Pick it up, then everything misplaced lying close to the pile, up to ten pieces.
-                s.LootPile.Add(it2);
-                GrabItemEverywhere(butler, it2, 0);
+                s.LootPile.Add(item);
+                GrabItemEverywhere(butler, item, 0);
                 bool more = true;
                 // Passes repeat until one adds nothing. This picks up chains where each piece lies
                 // within 3 m of one already in the pile, whatever order LootHome yields them in.

@@ -39,7 +39,7 @@ public partial class Plugin : BaseUnityPlugin
             int id = (int)victim.playerClientId;
             s.Marked.Add(id);
             // carry the leader's points over
-            if (s0(leader).Score.TryGetValue(id, out var sc))
+            if (StateOf(leader).Score.TryGetValue(id, out var sc))
                 s.Score[id] = Mathf.Max(sc, s.Score.TryGetValue(id, out var cur) ? cur : 0f);
             s.MurderReady = true;
             s.StalkTarget = victim; // BlockMurder lets him kill only his own stalk target
@@ -60,7 +60,7 @@ public partial class Plugin : BaseUnityPlugin
     }
 
     // Shorthand for a Butler's state.
-    private static ButlerState s0(ButlerEnemyAI b) => Butlers.GetOrCreateValue(b);
+    private static ButlerState StateOf(ButlerEnemyAI b) => Butlers.GetOrCreateValue(b);
 
     // Restores his saved obstacle avoidance unless he is giving way.
     private static void RestoreAvoidance(ButlerEnemyAI b, ButlerState s)
@@ -167,12 +167,12 @@ public partial class Plugin : BaseUnityPlugin
             bool knowsTheBody = BodyRooms.Contains(SharedMaintDoor) || bs.AfterKill != 0;
             Say(best, knowsTheBody ? Plugin.Line.WarnedMaintYoureAlsoObserved : Plugin.Line.WarnedMaint, true);
             if (bs.Marked.Contains(id)) { Note(p.playerUsername + " is in the maintenance room - already marked."); continue; }
-            bs.Score.TryGetValue(id, out var s);
-            s += MaintenancePoints.Value;
-            bs.Score[id] = s;
+            bs.Score.TryGetValue(id, out var score);
+            score += MaintenancePoints.Value;
+            bs.Score[id] = score;
             // With 25 points and a limit of 100, four separate sightings mark a player.
-            Note(p.playerUsername + " +" + MaintenancePoints.Value + " (in the maintenance room) -> " + s.ToString("0") + "/" + NaughtyLimit.Value);
-            if (s >= NaughtyLimit.Value) { bs.Marked.Add(id); bs.Score[id] = Mathf.Max(s, NaughtyLimit.Value); Note(p.playerUsername + " is MARKED (saw the maintenance room)."); }
+            Note(p.playerUsername + " +" + MaintenancePoints.Value + " (in the maintenance room) -> " + score.ToString("0") + "/" + NaughtyLimit.Value);
+            if (score >= NaughtyLimit.Value) { bs.Marked.Add(id); bs.Score[id] = Mathf.Max(score, NaughtyLimit.Value); Note(p.playerUsername + " is MARKED (saw the maintenance room)."); }
         }
     }
 

@@ -307,23 +307,23 @@ public partial class Plugin : BaseUnityPlugin
             if (AnyPlayerNear(g.Center, ThroughDistance) || TrapOn(door)) continue;
             var s = Butlers.GetOrCreateValue(o.Butler);
             if (s.ActionKind != 0) continue;
-            // AfterKill values 1 to 3 and 6 always hold him. Any other nonzero value holds him
+            // The steps before AkCarry, and AkRecover, always hold him. Any other step holds him
             // only for its own door or the shared one.
-            bool acting = s.AfterKill != 0 && (s.AfterKill < 4 || s.AfterKill == 6
+            bool acting = s.AfterKill != 0 && (s.AfterKill < AkCarry || s.AfterKill == AkRecover
                 || SameDoor(s.AkDoor, door) || SameDoor(SharedMaintDoor, door));
             if (acting) continue;
-            PlayerControllerB won = s.Stalking ? s.StalkTarget : s.Watching;
+            PlayerControllerB quarry = s.Stalking ? s.StalkTarget : s.Watching;
             // Leave it open while the one he is after is still on the other side.
-            if (won != null && Valid(won) && Side(g, bp) * Side(g, won.transform.position) < 0f) continue;
+            if (quarry != null && Valid(quarry) && Side(g, bp) * Side(g, quarry.transform.position) < 0f) continue;
             // Lock the stalked player in if they just came through and are on his side.
-            PlayerControllerB foreign = s.StalkTarget;
+            PlayerControllerB stalked = s.StalkTarget;
             // Kind 2 locks in the stalked player who just came through to his side. Otherwise kind
             // 1 acts on the door alone.
-            if (s.Stalking && foreign != null && Valid(foreign)
-                && CrossedBy(door, (int)foreign.playerClientId, now)
-                && Side(g, bp) * Side(g, foreign.transform.position) > 0f)
+            if (s.Stalking && stalked != null && Valid(stalked)
+                && CrossedBy(door, (int)stalked.playerClientId, now)
+                && Side(g, bp) * Side(g, stalked.transform.position) > 0f)
             {
-                s.ActionVictim = foreign;
+                s.ActionVictim = stalked;
                 StartAction(s, 2, door);
             }
             else

@@ -21,7 +21,7 @@ namespace ProperButler
         private static void OnDoor(ulong sender, FastBufferReader reader)
         {
             reader.ReadValueSafe(out ulong doorId);
-            reader.ReadValueSafe(out int open);
+            reader.ReadValueSafe(out int unused);
 
             NetworkManager manager = NetworkManager.Singleton;
             PlayerControllerB player = PlayerByClientId(sender);
@@ -55,7 +55,7 @@ namespace ProperButler
             PickerOwner.Add(__instance, __instance.playerHeldBy);
         }
 
-        // The only code that runs exactly when a pick succeeds (FinishPickLockClientRpc), so it
+        // The only code that runs exactly when a pick succeeds (FinishPickingLock), so it
         // judges the finished pick rather than an approximation: a pick still in progress counts
         // for nothing. A Butler close enough to hear it, or who sees the picker, takes note.
         internal static void FinishPickPrefix(LockPicker __instance)
@@ -103,8 +103,8 @@ namespace ProperButler
         {
             if (!IsHost || __instance == null || playerWhoHit == null) return;
 
-            ButlerState you = Butlers.GetOrCreateValue(__instance);
-            Mark(__instance, you, playerWhoHit, "hit him");
+            ButlerState s = Butlers.GetOrCreateValue(__instance);
+            Mark(__instance, s, playerWhoHit, "hit him");
 
             // He speaks only if the hit left him alive. force skips the cooldown so every hit gets
             // a reply.
@@ -264,7 +264,7 @@ namespace ProperButler
         private static void OnNoise(ulong sender, FastBufferReader reader)
         {
             reader.ReadValueSafe(out ulong butlerID);
-            reader.ReadValueSafe(out int strength);
+            reader.ReadValueSafe(out int noiseID);
 
             ButlerEnemyAI butler = ButlerById(butlerID);
             PlayerControllerB player = PlayerByClientId(sender);
@@ -274,13 +274,13 @@ namespace ProperButler
             // host sees.
             if (Vector3.Distance(butler.transform.position, player.transform.position) > HearingRange.Value + 3f) return;
 
-            HandleNoise(butler, player, strength);
+            HandleNoise(butler, player, noiseID);
         }
 
         private static void OnBump(ulong sender, FastBufferReader reader)
         {
             reader.ReadValueSafe(out ulong butlerID);
-            reader.ReadValueSafe(out int strength);
+            reader.ReadValueSafe(out int unused);
 
             ButlerEnemyAI butler = ButlerById(butlerID);
             PlayerControllerB player = PlayerByClientId(sender);
@@ -353,7 +353,7 @@ namespace ProperButler
         }
 
         // One tick of going on rounds. true = a round is under way (he has his own reason to move and
-        // BecomeJob should leave him to it); false = off duty - the caller does vanilla wandering.
+        // ButlerUpdatePostfix should leave him to it); false = off duty - the caller does vanilla wandering.
         private static bool PatrolStep(ButlerEnemyAI butler, ButlerState s,
                                        NavMeshAgent agent, Vector3 me)
         {
@@ -481,20 +481,20 @@ namespace ProperButler
 
             var doorsSpots = ExitPoints();
 
-            // stalked holds the players other Butlers are stalking, stalking holds the players
-            // they are only watching, and guests holds the other Butlers' own positions.
+            // stalked holds the players other Butlers are stalking, watched holds the players
+            // they are only watching, and colleagues holds the other Butlers' own positions.
             var stalked = new List<Vector3>();
-            var stalking = new List<Vector3>();
-            var guests = new List<Vector3>();
+            var watched = new List<Vector3>();
+            var colleagues = new List<Vector3>();
             foreach (ButlerEnemyAI other in AliveButlers)
             {
                 if (other == null || other == butler || other.isEnemyDead) continue;
-                guests.Add(other.transform.position);
+                colleagues.Add(other.transform.position);
                 ButlerState os = Butlers.GetOrCreateValue(other);
                 if (os.Stalking && Valid(os.StalkTarget))
                     stalked.Add(os.StalkTarget.transform.position);
                 else if (os.Watching != null)
-                    stalking.Add(os.Watching.transform.position);
+                    watched.Add(os.Watching.transform.position);
             }
 
             var scored = new List<KeyValuePair<float, Vector3>>();
@@ -515,7 +515,7 @@ namespace ProperButler
 
                 // Not on top of a player a colleague is watching - that one is someone else's job.
                 float nearGuest = 40f;
-                foreach (Vector3 g in stalking) nearGuest = Mathf.Min(nearGuest, Vector3.Distance(g, p));
+                foreach (Vector3 g in watched) nearGuest = Mathf.Min(nearGuest, Vector3.Distance(g, p));
                 if (nearGuest < PatrolAvoidGuest) continue;
 
                 float nearDoor = 60f;
@@ -523,7 +523,7 @@ namespace ProperButler
 
                 // Other Butlers are not a reason to bunch up.
                 float nearCrew = ForeignTrapWait;
-                foreach (Vector3 w in guests) nearCrew = Mathf.Min(nearCrew, Vector3.Distance(w, p));
+                foreach (Vector3 w in colleagues) nearCrew = Mathf.Min(nearCrew, Vector3.Distance(w, p));
 
                 // Just been round here: go somewhere else, so the whole house gets to see them.
                 float staleness = 0f;
@@ -557,7 +557,7 @@ namespace ProperButler
             var fromHere = me;
             // The start is snapped to the navmesh within 3 m. If nothing is found, his raw
             // position is used.
-            if (NavMesh.SamplePosition(me, out NavMeshHit here2, 3f, NavMesh.AllAreas)) fromHere = here2.position;
+            if (NavMesh.SamplePosition(me, out NavMeshHit startHit, 3f, NavMesh.AllAreas)) fromHere = startHit.position;
 
             // Only the five best candidates get a path calculation.
             for (int i = 0; i < scored.Count && i < 5; i++)

@@ -96,7 +96,7 @@ namespace ProperButler
                 // one updated.
                 stalkMode = s.Stalking;
                 if (s.Stalking && s.AfterKill == 0) { NoSweeping(__instance); StalkSpeed(__instance, navAgent); }
-                else if (s.AfterKill >= 3) StalkSpeed(__instance, navAgent);
+                else if (s.AfterKill >= AkPickUp) StalkSpeed(__instance, navAgent);
 
                 // Host-only steps in priority order: the Check calls always run, then the first
                 // step returning true claims the frame and the personal-space logic below is
@@ -224,11 +224,11 @@ namespace ProperButler
             PlayerControllerB sighted = null;
             float newest = -1f;
             // while stalking he stays fixed on his own target as long as he has seen them since he last gave up on them
-            float stalkSeen, mine;
+            float stalkSeen, gaveUp;
             // His stalk target keeps priority unless he gave up on them and has not seen them
             // since.
             if (s.Stalking && s.StalkTarget != null && s.SeenAt.TryGetValue((int)s.StalkTarget.playerClientId, out stalkSeen)
-                && !(s.GaveUpAt.TryGetValue((int)s.StalkTarget.playerClientId, out mine) && stalkSeen <= mine))
+                && !(s.GaveUpAt.TryGetValue((int)s.StalkTarget.playerClientId, out gaveUp) && stalkSeen <= gaveUp))
             { sighted = s.StalkTarget; newest = stalkSeen; }
             else foreach (PlayerControllerB p in round.allPlayerScripts)
                 {
@@ -339,11 +339,11 @@ namespace ProperButler
                 // Only doors within 10 m across and 3 m up or down of where they were last seen
                 // count; the most recent crossing wins.
                 if (!gk.Ready || FlatDistance(gk.Center, target) > 10f || Mathf.Abs(gk.Center.y - target.y) > 3f) continue;
-                int cs2;
+                int crossSide;
                 // Skips doors where he is already at least ThroughDistance into the side they
                 // crossed to.
-                if (!LastCrossSide.TryGetValue(kv.Key, out cs2) || Side(gk, me) * cs2 >= ThroughDistance) continue;   // already on their side: nothing to walk up to
-                best = kv.Key; newest = kv.Value.Value; bestSide = cs2;
+                if (!LastCrossSide.TryGetValue(kv.Key, out crossSide) || Side(gk, me) * crossSide >= ThroughDistance) continue;   // already on their side: nothing to walk up to
+                best = kv.Key; newest = kv.Value.Value; bestSide = crossSide;
             }
             if (best != null)
             {

@@ -24,10 +24,8 @@ namespace ProperButler
         private const string CleanMsg = "ProperButler.Clean";
         private const float CleanRadius = 3.5f;
         /// <summary>
-        /// The Ak values and the Ba values below overlap (AkCarry and BaToRoom are both 4, AkLeave
-        /// and BaDrop 5, AkRecover and BaLeave 6), and s.AfterKill mixes the two sets. Renumbering
-        /// either set changes which checks apply to which step, and a clash between case labels
-        /// stops the switch from compiling.
+        /// The steps of the tidying after a kill. s.AfterKill holds the current one, or 0 when he is
+        /// not tidying.
         /// </summary>
         private const int AkWaitBody = 1;
         private const int AkClean = 2;
@@ -47,13 +45,6 @@ namespace ProperButler
         private const float SwatRange = 2.9f;
         private const float SwatCooldown = 1.4f;
         private const float BugSeeRange = 18f;
-
-        private const int BaStare = 1;
-        private const int BaClean = 2;
-        private const int BaCollect = 3;
-        private const int BaToRoom = 4;
-        private const int BaDrop = 5;
-        private const int BaLeave = 6;
 
         internal static ConfigEntry<string> VoiceMode;
         internal static ConfigEntry<float> BuzzVolume;
@@ -237,7 +228,7 @@ namespace ProperButler
             {
                 // remember the kill, then take over ownership
                 s.MurderVictim = null;
-                s.AfterKill = BaStare;
+                s.AfterKill = AkWaitBody;
                 s.AkVictim = victim;
                 s.AkStart = Time.time;
                 // Stored on the real-time clock because the "attacked" give-up compares it with
@@ -249,7 +240,7 @@ namespace ProperButler
                 s.AkDoor = null;
                 s.AkSweeping = false;
                 s.AkRetries = 0;
-                if (s.ActionKind == BaClean || s.ActionKind == BaCollect)
+                if (s.ActionKind == Act.CloseLock || s.ActionKind == Act.Lock)
                 {
                     s.ActionKind = 0;     // the killing outranks the tidying
                     s.ActionVictim = null;
@@ -290,7 +281,7 @@ namespace ProperButler
             if (victim == null) bail = "victim gone";
             else if (now - s.AkStart > (BrackenStyle() ? 150f : 60f)) bail = "took too long";            // Bracken: has to be able to finish
             else if (Get<float>(LastDamageField, butler) > s.AkStartReal) bail = "attacked";
-            else if (s.AfterKill > BaStare && (body == null || !body.gameObject.activeSelf)) bail = "the body is gone";   // someone stole it
+            else if (s.AfterKill > AkWaitBody && (body == null || !body.gameObject.activeSelf)) bail = "the body is gone";   // someone stole it
             else if (s.AfterKill == AkCarry && body != null && body.attachedTo != CarryAnchor(butler)) bail = "someone took the body";
             if (bail != null)
             {
@@ -300,13 +291,13 @@ namespace ProperButler
 
             switch (s.AfterKill)
             {
-                case BaStare:                       // wait for the body to rise from the ground
+                case AkWaitBody:                    // wait for the body to rise from the ground
                     // At least one body part is needed because later steps use bodyParts[0] as the
                     // body's position.
                     if (body != null && body.gameObject.activeSelf && body.bodyParts != null && body.bodyParts.Length > 0)
                     {
                         s.AkKillPos = body.bodyParts[0].transform.position;   // centre of the mess
-                        s.AfterKill = BaClean;
+                        s.AfterKill = AkClean;
                     }
                     else if (now - s.AkStart > StareSeconds)
                     {
@@ -317,7 +308,7 @@ namespace ProperButler
                     agent.SetDestination(me);
                     return true;
 
-                case BaClean:                       // stand in it, look at it, sweep
+                case AkClean:                       // stand in it, look at it, sweep
                     Vector3 spot = s.AkKillPos;
                     // The distance is only checked before cleaning starts. Once AkCleanStart is
                     // set he stays put even if he drifts.
@@ -365,13 +356,13 @@ namespace ProperButler
                     Set(SweepTimerField, butler, 2f);
                     Set(IsSweepingField, butler, false);
                     try { SweepRpc?.Invoke(butler, new object[] { false }); } catch { }
-                    s.AfterKill = BaCollect;
+                    s.AfterKill = AkPickUp;
                     return true;
 
-                case BaCollect:                    // pick it up and head for the door
-                    // bodyParts[0] cannot be missing here. BaStare only moves on when bodyParts
+                case AkPickUp:                     // pick it up and head for the door
+                    // bodyParts[0] cannot be missing here. AkWaitBody only moves on when bodyParts
                     // has at least one entry, and the give-ups end the job once the body is null
-                    // or inactive past BaStare.
+                    // or inactive past AkWaitBody.
                     Transform part = body.bodyParts[0].transform;
                     if (FlatDistance(me, part.position) > 1.5f)
                     {
@@ -426,7 +417,7 @@ namespace ProperButler
                                     s.UnlockStart = Time.time;
                                     Note("Shut in with the body - unlocking the door first.");
                                 }
-                                // The state stays BaCollect, so the shut-in check runs again on
+                                // The state stays AkPickUp, so the shut-in check runs again on
                                 // the next tick until no locked door is found.
                                 return true;
                             }
@@ -460,7 +451,7 @@ namespace ProperButler
 
                         if (found)
                         {
-                            CarryEverywhere(butler, victim, true); s.AfterKill = BaToRoom;
+                            CarryEverywhere(butler, victim, true); s.AfterKill = AkCarry;
                             // This figure is the straight-line distance to the drop point, not the
                             // walking distance.
                             Note("Bracken style: carrying the body " + Vector3.Distance(me, s.AkDrop).ToString("0") +
@@ -479,15 +470,15 @@ namespace ProperButler
 
                     bool carry = ChooseBodyRoom(s, butler, me, out s.AkDoor, out s.AkSide, out s.AkDrop);
                     // Is a journey actually worth it? Not from a snug spot to a room no roomier.
-                    NavMeshHit bOnRoom;
+                    NavMeshHit bodyHit;
                     // Only for Rooms style, and only if the body's spot can be snapped to the
                     // navmesh within 2.5 m. The trip is dropped when the body lies in a space of
                     // 4.5 m or less (FollowSpeed is reused as that limit) and the target is no
                     // more than 0.5 m smaller. Example: here 3.0, there 2.8 stays; there 2.4 is
                     // carried.
-                    if (carry && !BrackenStyle() && NavMesh.SamplePosition(part.position, out bOnRoom, 2.5f, NavMesh.AllAreas))
+                    if (carry && !BrackenStyle() && NavMesh.SamplePosition(part.position, out bodyHit, 2.5f, NavMesh.AllAreas))
                     {
-                        float here = RoomSize(bOnRoom.position);
+                        float here = RoomSize(bodyHit.position);
                         float there = RoomSize(s.AkDrop);
                         if (here <= FollowSpeed && there >= here - 0.5f)
                         {
@@ -520,11 +511,11 @@ namespace ProperButler
                         }
                     }
 
-                    CarryEverywhere(butler, victim, true); s.AfterKill = BaToRoom;
+                    CarryEverywhere(butler, victim, true); s.AfterKill = AkCarry;
                     Note(s.AkDoor != null ? "Carrying the body into a room." : "Carrying the body out of the way.");
                     return true;
 
-                case BaToRoom:                     // put it in the room
+                case AkCarry:                      // put it in the room
                     if (s.AkDoor != null && (s.AkDoor.isLocked ||
                         (Twin(s.AkDoor) != null && Twin(s.AkDoor).isLocked)))
                     {
@@ -579,7 +570,7 @@ namespace ProperButler
                         if (FlatDistance(me, bp) > 1.5f) { WalkTo(butler, s, agent, bp); return true; }
                     }
                     CarryEverywhere(butler, victim, true);
-                    // AkCarry is the same value as BaToRoom, so after picking the body up again he
+                    // Back to AkCarry: after picking the body up again he
                     // goes back to walking to s.AkDrop and redoes the locking steps.
                     s.AfterKill = AkCarry;
                     return true;
@@ -644,11 +635,11 @@ namespace ProperButler
 
         static void EndAfterKill(ButlerEnemyAI butler, ButlerState s, string why)
         {
-            // AkCarry equals BaToRoom, so giving up during the walk to the room always lets go of
+            // Giving up during the walk to the room (AkCarry) always lets go of
             // the body first, instead of leaving it attached.
             if (s.AfterKill == AkCarry && s.AkVictim != null) CarryEverywhere(butler, s.AkVictim, false);
             // Sweeping is only switched off if cleaning had begun.
-            if (s.AfterKill == BaClean && s.AkCleanStart > 0f)   // stopped mid-sweep
+            if (s.AfterKill == AkClean && s.AkCleanStart > 0f)   // stopped mid-sweep
             {
                 Set(IsSweepingField, butler, false);
                 try { SweepRpc?.Invoke(butler, new object[] { false }); } catch { }
