@@ -93,7 +93,7 @@ namespace ProperButler
 
                 // Reset here so every chase builds up again from 3.
                 if (agent != null)
-                    agent.speed = 3f;
+                    agent.speed = BeeIdleSpeed;
 
                 // Settle around the spot.
                 float dist = Vector3.Distance(bees.transform.position, s.Center);
@@ -194,9 +194,9 @@ namespace ProperButler
         // Known exits for the level, flattened onto the navmesh surface.
         private static List<Vector3> ExitPoints()
         {
-            // The list is shared and rebuilt at most once every ForeignTrapWait seconds. An empty
+            // The list is shared and rebuilt at most once every 30 seconds. An empty
             // cache is always rebuilt. Callers get the same instance and must not change it.
-            if (Time.time - exitCacheAt < ForeignTrapWait && exitCache.Count > 0)
+            if (Time.time - exitCacheAt < 30f && exitCache.Count > 0)
                 return exitCache;
             exitCacheAt = Time.time;
 
@@ -229,7 +229,7 @@ namespace ProperButler
         {
             float now = Time.time;
             bool going = agent.hasPath && !agent.isStopped &&
-                         agent.remainingDistance > 1.2f && agent.speed > DoorActionTime &&
+                         agent.remainingDistance > 1.2f && agent.speed > 0.1f &&
                          s.ActionKind == 0;          // waiting to do a door of his own is not being stuck
             if (!going || s.AfterKill == AkClean)
             {
@@ -498,7 +498,7 @@ namespace ProperButler
                 {
                     // Settled once at the spot or up against each other - they chat without drifting.
                     if (FlatDistance(me, spot) <= 0.7f ||
-                        FlatDistance(me, other.transform.position) <= SwatRange || t >= 6f)
+                        FlatDistance(me, other.transform.position) <= 2.9f || t >= 6f)
                     {
                         s.ChatSettled = true;
                         agent.ResetPath();
@@ -553,16 +553,16 @@ namespace ProperButler
                     ButlerState ob = Butlers.GetOrCreateValue(b);
                     Vector3 theirs = b.transform.position;
                     float dist = Vector3.Distance(me, theirs);
-                    if (dist > 10f || Mathf.Abs(me.y - theirs.y) > 2.5f) continue;
+                    if (dist > ChatRange || Mathf.Abs(me.y - theirs.y) > 2.5f) continue;
                     if (ob.ChatWith != null || !ChatFree(b, ob))
                     { ChatSkipNote(butler, b, "the other one is busy"); continue; }
                     // A finished chat sets nextPair to its end plus ChatCooldown, so nextPair -
                     // ChatCooldown is when it ended. With news they may talk again once
-                    // RemarkRange seconds have passed since then. For example, with ChatCooldown
+                    // 20 seconds have passed since then. For example, with ChatCooldown
                     // 90 and a chat finished at t=100, nextPair is 190 and news reopens the pair
-                    // after t=100+RemarkRange.
+                    // after t=120.
                     if (PairNextChat.TryGetValue(PairKey(butler, b), out float nextPair) && now < nextPair
-                        && (!HasNews(s, ob) || now <= nextPair - ChatCooldown.Value + RemarkRange)) continue;
+                        && (!HasNews(s, ob) || now <= nextPair - ChatCooldown.Value + 20f)) continue;
                     // Only chat when they can actually see each other.
                     if (Physics.Linecast(mine, theirs + Vector3.up * 1.6f, mask, QueryTriggerInteraction.Ignore)
                         && Physics.Linecast(me + Vector3.up * 0.9f,
@@ -634,13 +634,13 @@ namespace ProperButler
             RestoreAvoidance(a, sa);
             if (b != null && sb != null) RestoreAvoidance(b, sb);
             // Notes are shared only when the chat ran its course. A cut-short chat blocks the pair
-            // for only RemarkRange seconds.
+            // for only 20 seconds.
             if (finished && !sa.ChatShared) ShareNotes(a, sa, b, sb);
             sa.ChatWith = null;
             if (sb != null && sb.ChatWith == a) sb.ChatWith = null;
             // The same pair won't chat again for a while.
             if (a != null && b != null)
-                PairNextChat[PairKey(a, b)] = Time.time + (finished ? ChatCooldown.Value : RemarkRange);
+                PairNextChat[PairKey(a, b)] = Time.time + (finished ? ChatCooldown.Value : 20f);
             Note(finished ? "The chat is over - back to it." : "The chat is cut short.");
         }
 
@@ -682,9 +682,9 @@ namespace ProperButler
             Say(voice, line, true);
             // Wait until the line has been said before the next turn.
             int ver = vs.LastVersion.TryGetValue((int)line, out int v) ? v : 0;
-            // The next turn waits for the longer of ThroughDistance and this line's length, plus
+            // The next turn waits for the longer of 1.5 s and this line's length, plus
             // 0.5s.
-            sa.ChatNextLineAt = now + Mathf.Max(ThroughDistance, LineLength((int)line, ver)) + 0.5f;
+            sa.ChatNextLineAt = now + Mathf.Max(1.5f, LineLength((int)line, ver)) + 0.5f;
             if (naughty != null && i == 2) Note("They talk about " + naughty + ".");
         }
 

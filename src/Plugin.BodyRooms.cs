@@ -179,7 +179,7 @@ namespace ProperButler
             side = 0;
             // Only doors closer than this start value count. Each accepted door lowers the bound,
             // so the nearest qualifying door wins.
-            float nearest = PatrolAvoidGuest;
+            float nearest = 14f;
             NavMeshPath path = new NavMeshPath();
             string why = "no door near the body";
 
@@ -191,9 +191,9 @@ namespace ProperButler
             }
             body = onFloor.position;
             float area = RoomSize(body);
-            // The limit is the larger of the two values, so a spot between CosySize and that limit
+            // The limit is the larger of the two values, so a spot between CosySize and 4.5 m
             // passes here but can only be cosy through a single-door room.
-            if (area > Mathf.Max(FollowSpeed, CosySize.Value))
+            if (area > Mathf.Max(4.5f, CosySize.Value))
             {
                 Note("Not a cosy spot (room size " + area.ToString("0.0") + " m - too open) - looking for a better room.");
                 return false;
@@ -255,9 +255,9 @@ namespace ProperButler
                 path.status != NavMeshPathStatus.PathComplete) return false;
             if (PathThrough(path, start.position, g)) return false;
             float straight = Vector3.Distance(start.position, p);
-            // A path may be at most ThroughDistance times the straight line plus 2 m of slack.
+            // A path may be at most 1.5 times the straight line plus 2 m of slack.
             // Longer means the spot is only reached by going around.
-            return PathLength(start.position, path) <= straight * ThroughDistance + 2f;
+            return PathLength(start.position, path) <= straight * 1.5f + 2f;
         }
 
         // Counts the other doors that can be walked to from p without passing
@@ -272,9 +272,9 @@ namespace ProperButler
                 if (other == null || other == d || other == twin || counted.Contains(other)) continue;
                 DoorGeo og = GetGeo(other);
                 if (!og.Ready || Mathf.Abs(og.Center.y - p.y) > 3f) continue;
-                // Doors farther than PatrolMinDistance are ignored. Doors within 1.6 m of this
+                // Doors farther than 12 m are ignored. Doors within 1.6 m of this
                 // door's center are treated as the same doorway.
-                if (FlatDistance(og.Center, p) > PatrolMinDistance || FlatDistance(og.Center, g.Center) < 1.6f) continue;
+                if (FlatDistance(og.Center, p) > 12f || FlatDistance(og.Center, g.Center) < 1.6f) continue;
 
                 // Approach the other door from p's side of it, so the path ends in the room being
                 // measured.
@@ -441,7 +441,7 @@ namespace ProperButler
 
                 // Higher is better. Example: 50 m from the nearest exit, no other doors and room
                 // size 5 gives 50 - 0 - 12 = 38.
-                float score = cands[ci].Key - others * RemarkRange - Mathf.Max(0f, area - 3f) * 6f;
+                float score = cands[ci].Key - others * 20f - Mathf.Max(0f, area - 3f) * 6f;
                 if (score > best)
                 {
                     best = score;
@@ -580,7 +580,7 @@ namespace ProperButler
             if (anchor != null) return anchor;
             GameObject go = new GameObject("ProperButlerCarry");
             go.transform.SetParent(butler.transform, false);
-            go.transform.localPosition = new Vector3(0.3f, 1.1f, ItemLoudness);
+            go.transform.localPosition = new Vector3(0.3f, 1.1f, 0.6f);
             return go.transform;
         }
 
@@ -704,7 +704,7 @@ namespace ProperButler
                 foreach (Transform bp in parent)
                 {
                     if (bp == null || !bp.gameObject.activeSelf) continue;
-                    if (Vector3.Distance(bp.position, pos) > 3.5f) continue;
+                    if (Vector3.Distance(bp.position, pos) > CleanRadius) continue;
                     // Stains are deactivated, not destroyed. Inactive ones are skipped above, so
                     // cleaning the same place twice counts nothing.
                     bp.gameObject.SetActive(false);

@@ -85,7 +85,7 @@ namespace ProperButler
             if (chase != null)
             {
                 if (!free || !BugAlive(chase) || t - s.HuntStart > 40f
-                    || Vector3.Distance(me, chase.transform.position) > ForeignTrapWait)
+                    || Vector3.Distance(me, chase.transform.position) > 30f)
                 {
                     // The note is only for a bug that got away or a hunt that timed out, not for
                     // one that died or when other work called him off.
@@ -156,9 +156,9 @@ namespace ProperButler
             s.HuntBug = best;
             s.HuntStart = t;
             s.HasPost = false;
-            // The shout is held back for RemarkRange seconds after the last one.
+            // The shout is held back for 20 seconds after the last one.
             if (Time.time >= s.NextBugShout)
-            { Say(butler, Line.Bug, true); s.NextBugShout = Time.time + RemarkRange; }
+            { Say(butler, Line.Bug, true); s.NextBugShout = Time.time + 20f; }
             Note("A Hoarding Bug! Going for it.");
             return true;
         }
@@ -190,8 +190,8 @@ namespace ProperButler
             // back and forth without end.
             if (BugFights.ContainsKey(bug) || !BugAlive(bug)) return;
             BugFights[bug] = butler;
-            // The first bite waits StalkSpace seconds after the bug turns.
-            NextBite[bug] = Time.time + StalkSpace;
+            // The first bite waits 0.8 seconds after the bug turns.
+            NextBite[bug] = Time.time + 0.8f;
             // Ownership goes to client 0; a failed transfer is ignored and the fight goes on.
             try { if (!bug.IsOwner) bug.ChangeOwnershipOfEnemy(0ul); }
             catch { }
@@ -264,12 +264,12 @@ namespace ProperButler
                 if (s.CorpseSweep == 0f)
                 {
                     // The sweep itself.
-                    s.CorpseSweep = t; s.SwatSweepUntil = t + ThroughDistance;
+                    s.CorpseSweep = t; s.SwatSweepUntil = t + 1.5f;
                     Set(SweepTimerField, butler, 10f); Set(IsSweepingField, butler, true);
                     try { SweepRpc?.Invoke(butler, new object[] { true }); } catch { }
                     return true;
                 }
-                if (t - s.CorpseSweep < ThroughDistance) return true;
+                if (t - s.CorpseSweep < 1.5f) return true;
                 string what = corpse.enemyType != null ? corpse.enemyType.enemyName : "monster";
                 // No sweep end here: SwatSweepUntil has passed by now, so SwatSweepEnd at the top
                 // of the next BugStep puts the broom down.
@@ -281,7 +281,7 @@ namespace ProperButler
                 return false; // the caller's own bug handling may follow immediately
             }
             if (!free || t < s.NextCorpseLook) return false;
-            s.NextCorpseLook = t + ThroughDistance;
+            s.NextCorpseLook = t + 1.5f;
             // The nearest corpse he can see and reach by a complete path.
             if (t >= nextEnemyList) { nextEnemyList = t + 5f; EnemyList.Clear(); EnemyList.AddRange(UnityEngine.Object.FindObjectsOfType<EnemyAI>()); }
             Vector3 eye = me + Vector3.up * 1.6f;
@@ -376,12 +376,12 @@ namespace ProperButler
                     if (s.CorpseSweep == 0f)
                     {
                         s.CorpseSweep = t;
-                        s.SwatSweepUntil = t + ThroughDistance; // the deadline check catches a sweep end that never runs
+                        s.SwatSweepUntil = t + 1.5f; // the deadline check catches a sweep end that never runs
                         Set(SweepTimerField, butler, 10f); Set(IsSweepingField, butler, true);
                         try { SweepRpc?.Invoke(butler, new object[] { true }); } catch { }
                         return true;
                     }
-                    if (t - s.CorpseSweep < ThroughDistance) return true;
+                    if (t - s.CorpseSweep < 1.5f) return true;
                     try { RoundManager.Instance.DespawnEnemyOnServer(bugKill.NetworkObject); }
                     catch (Exception eDespawn) { Log.LogWarning("Bug removal failed: " + eDespawn.Message); }
                     // Removed after the despawn attempt whether or not it succeeded, so a failing
@@ -479,8 +479,8 @@ namespace ProperButler
                             agent.SetDestination(me);
                             return true;
                         }
-                        // He walks in until he is within StalkSpace of the drop point.
-                        if (FlatDistance(me, s.MaintDrop) > StalkSpace)
+                        // He walks in until he is within 0.8 m of the drop point.
+                        if (FlatDistance(me, s.MaintDrop) > 0.8f)
                         { WalkTo(butler, s, agent, s.MaintDrop); return true; }
                         // Door open, stuff inside - go on to the stowing phase.
                         s.BugAfter = 5;

@@ -108,19 +108,19 @@ namespace ProperButler
             switch (line)
             {
                 case Line.Loot: case Line.NoiseWarning: case Line.Bump: case Line.Sprint: case Line.Litter: case Line.Door:
-                    return new BuzzStyle(1.0f, 0.9f, SwatCooldown, 0.04f, 0f);
+                    return new BuzzStyle(1.0f, 0.9f, 1.4f, 0.04f, 0f);
                 case Line.LootBack:
-                    return new BuzzStyle(1.2f, 0.35f, VoiceLoudness, 0.3f, 0f);
+                    return new BuzzStyle(1.2f, 0.35f, 0.85f, 0.3f, 0f);
                 case Line.Noise: case Line.Lockpick: case Line.LootKept: case Line.Bug:
                 case Line.Intruder: case Line.IntruderBody: case Line.Hit:
                 case Line.WarnedMaint: case Line.WarnedMaintYoureAlsoObserved:
                     return new BuzzStyle(1.6f, 1.0f, 1.6f, 0.03f, 11f);
                 case Line.Marked:
-                    return new BuzzStyle(2.6f, 1.0f, 1.75f, 0.03f, PatrolAvoidGuest);
+                    return new BuzzStyle(2.6f, 1.0f, 1.75f, 0.03f, 14f);
                 case Line.Trap: case Line.Murder:
-                    return new BuzzStyle(3.2f, 1.0f, SwatCooldown, 0.7f, 0f);
+                    return new BuzzStyle(3.2f, 1.0f, 1.4f, 0.7f, 0f);
                 case Line.Clean: case Line.BugDead: case Line.LockBody:
-                    return new BuzzStyle(1.8f, 0.45f, StalkSpace, 0.4f, 0f);
+                    return new BuzzStyle(1.8f, 0.45f, 0.8f, 0.4f, 0f);
                 default: // chatter
                     return new BuzzStyle(2.4f, 0.22f, 0.9f, 0.3f, 0f);
             }
@@ -157,7 +157,7 @@ namespace ProperButler
                     PlayClip(butler, Whispers[Mathf.Abs(version) % Whispers.Count], 1f);
                 }
                 // Chat lines get four pitch steps, 0.06 apart, chosen by line % 4.
-                style.Pitch = VoiceLoudness + 0.06f * (line % 4);
+                style.Pitch = 0.85f + 0.06f * (line % 4);
             }
             StartSpike(butler, style);
         }
@@ -227,7 +227,7 @@ namespace ProperButler
             // the new start time and style.
             if (!spike.isPlaying)
             {
-                spike.time = Random.Range(0f, Mathf.Max(0f, clip.length - DoorActionTime));
+                spike.time = Random.Range(0f, Mathf.Max(0f, clip.length - 0.1f));
                 spike.Play();
             }
             s.SpikeStart = Time.time;
@@ -279,7 +279,7 @@ namespace ProperButler
             }
             AudioClip clip = BuzzClip(butler);
             if (clip == null) { return; }
-            var hum = EnsureSource(butler, ref s.Hum, "ProperButlerHum", SwatCooldown);
+            var hum = EnsureSource(butler, ref s.Hum, "ProperButlerHum", 1.4f);
             if (hum.clip != clip) { hum.clip = clip; }
             hum.loop = true;
             hum.minDistance = 0.3f;
@@ -290,7 +290,7 @@ namespace ProperButler
             float target = vol * Mathf.Lerp(0.18f, 0.84f, heat) * (s.SpikeOn ? 0.4f : 1f);
             // At 0.5 per second, a rise from 0 to 0.84 takes about 1.7 s.
             hum.volume = Mathf.MoveTowards(hum.volume, target, Time.deltaTime * 0.5f); // glide, don't switch
-            hum.pitch = Mathf.Lerp(VoiceLoudness, 1.15f, heat);
+            hum.pitch = Mathf.Lerp(0.85f, 1.15f, heat);
             if (!hum.isPlaying)
             {
                 // Setting volume to 0 after the glide above makes a freshly started hum fade in
@@ -298,7 +298,7 @@ namespace ProperButler
                 hum.volume = 0f;
                 // A random start offset keeps repeated starts from always beginning at the same
                 // spot in the clip. Max(0, …) keeps the range valid for short clips.
-                hum.time = Random.Range(0f, Mathf.Max(0f, clip.length - DoorActionTime));
+                hum.time = Random.Range(0f, Mathf.Max(0f, clip.length - 0.1f));
                 hum.Play();
             }
         }
@@ -383,7 +383,7 @@ namespace ProperButler
             StalkPoliteDistance = Config.Bind("Stalking", "StalkPoliteDistance", 1f,
                 new ConfigDescription("While stalking a marked player: the closest he comes on his own (metres). (Host setting)", new AcceptableValueRange<float>(0.5f, 6f)));
             StalkWatchDistance = Config.Bind("Stalking", "StalkWatchDistance", 3f,
-                new ConfigDescription("While stalking a marked player: the distance he prefers to watch them from (metres). (Host setting)", new AcceptableValueRange<float>(1f, PatrolMinDistance)));
+                new ConfigDescription("While stalking a marked player: the distance he prefers to watch them from (metres). (Host setting)", new AcceptableValueRange<float>(1f, 12f)));
             AloneSeconds = Config.Bind("Stalking", "AloneSeconds", 7f,
                 new ConfigDescription("A marked player must be alone this long before he attacks. (Host setting)", new AcceptableValueRange<float>(1f, 120f)));
             WitnessRange = Config.Bind("Stalking", "WitnessRange", 15f,

@@ -193,8 +193,8 @@ namespace ProperButler
             // destination.
             Vector3 want = s.AfterKill != 0 ? s.AkWant : s.HasPost ? s.Post : agent.destination;
             DoorLock blocker = null;
-            // A blocker must be nearer than PatrolMinDistance. Of several, the nearest wins.
-            float near = PatrolMinDistance;
+            // A blocker must be nearer than 12 m. Of several, the nearest wins.
+            float near = 12f;
             foreach (DoorLock d in AllDoors)
             {
                 if (d == null || !d.isLocked)
@@ -287,8 +287,8 @@ namespace ProperButler
                     s.NextUnlockPath = Time.time + 0.25f;
                     // Stand out on his side of the door so nothing is pushed into it.
                     float side = Side(g, me) >= 0f ? 1f : -1f;
-                    // The spot is StalkSpace + 0.4 out along the door normal on his own side.
-                    Vector3 spot = g.Center + g.Normal * (side * (StalkSpace + 0.4f));
+                    // The spot is 1.2 m out along the door normal on his own side.
+                    Vector3 spot = g.Center + g.Normal * (side * 1.2f);
                     // Snap the spot onto the navmesh when there is one close by.
                     if (NavMesh.SamplePosition(spot, out NavMeshHit jh, ThroughDistance, NavMesh.AllAreas))
                     {
@@ -390,7 +390,7 @@ namespace ProperButler
                 DoorLock best = null;
 
                 // While he is patrolling he reaches a little further.
-                float reach = s.Patrolling ? Mathf.Max(TidyRange.Value, 6f) : TidyRange.Value;
+                float reach = s.Patrolling ? Mathf.Max(TidyRange.Value, PatrolTidyRange) : TidyRange.Value;
                 foreach (DoorLock d in AllDoors)
                 {
                     if (d == null || d.isLocked || !AnyOpen(d) || ButlerOpened.ContainsKey(d))
@@ -455,9 +455,9 @@ namespace ProperButler
 
             float side = Side(geo, me) >= 0f ? 1f : -1f;
             Vector3 spot = geo.Center + geo.Normal * (side * ThroughDistance);
-            // He counts as arrived within StalkSpace of the standing spot or 1.6 m of the door
+            // He counts as arrived within 0.8 m of the standing spot or 1.6 m of the door
             // centre.
-            if (FlatDistance(me, spot) > StalkSpace && FlatDistance(me, geo.Center) > 1.6f)
+            if (FlatDistance(me, spot) > 0.8f && FlatDistance(me, geo.Center) > 1.6f)
             {
                 WalkBriskly(butler, agent);
                 if (now >= s.NextChorePath)
@@ -564,9 +564,9 @@ namespace ProperButler
             }
 
             float now = Time.time;
-            // Two clocks run here. Before he arrives (ExitWaitArrived == 0), PatrolGiveUp counts
+            // Two clocks run here. Before he arrives (ExitWaitArrived == 0), a 45 s limit counts
             // from the start. After he arrives, ExitWaitSeconds counts from arrival.
-            if (s.ExitWaitArrived == 0f ? now - s.ExitWaitStart > PatrolGiveUp : now - s.ExitWaitArrived > ExitWaitSeconds.Value)
+            if (s.ExitWaitArrived == 0f ? now - s.ExitWaitStart > 45f : now - s.ExitWaitArrived > ExitWaitSeconds.Value)
             {
                 s.ExitWaitTarget = null;
                 // The give-up time is recorded but the mark is kept.
@@ -807,7 +807,7 @@ namespace ProperButler
                     {
                         GrabbableObject x = h.Key;
                         if (x == null || s.LootPile.Contains(x) || x.isHeld || x.isHeldByEnemy
-                            || x.isInShipRoom || Stashed.Contains(x) || Vector3.Distance(x.transform.position, h.Value) <= 2f)
+                            || x.isInShipRoom || Stashed.Contains(x) || Vector3.Distance(x.transform.position, h.Value) <= LootHomeTolerance)
                         {
                             continue;
                         }
@@ -816,7 +816,7 @@ namespace ProperButler
                         bool close = false;
                         foreach (GrabbableObject y in s.LootPile)
                         {
-                            if (Vector3.Distance(x.transform.position, y.transform.position) <= 3f)
+                            if (Vector3.Distance(x.transform.position, y.transform.position) <= PileRadius)
                             {
                                 close = true;
                                 break;
@@ -858,7 +858,7 @@ namespace ProperButler
 
             // Look for the nearest misplaced piece he can see and walk to.
             GrabbableObject found = null;
-            float foundD = 15f;   // must be within about one house-walk - not across the factory
+            float foundD = LootSeeRange;   // must be within about one house-walk - not across the factory
             Vector3 eye = me + Vector3.up * 1.6f;
             // Without StartOfRound, the mask of -1 tests every layer.
             int lmask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1;
@@ -873,7 +873,7 @@ namespace ProperButler
                 }
 
                 Vector3 c = it.transform.position;
-                if (Vector3.Distance(c, h.Value) <= 2f)
+                if (Vector3.Distance(c, h.Value) <= LootHomeTolerance)
                 {
                     continue;                         // already where it belongs
                 }
@@ -969,7 +969,7 @@ namespace ProperButler
                 }
 
                 // A piece within 2 m of its recorded home is left out.
-                if (LootHome.TryGetValue(it, out Vector3 home) && Vector3.Distance(it.transform.position, home) <= 2f)
+                if (LootHome.TryGetValue(it, out Vector3 home) && Vector3.Distance(it.transform.position, home) <= LootHomeTolerance)
                 {
                     continue;                    // loot lying at its home stays there
                 }
@@ -1049,10 +1049,10 @@ namespace ProperButler
                 }
 
                 // Angles step by 2.1 rad (about 120°), so items land at 0, 2.1, 4.2 and 6.3 rad
-                // around him at radius ItemLoudness. The fourth item comes back close to the
+                // around him at radius 0.6 m. The fourth item comes back close to the
                 // first.
                 float a = n++ * 2.1f;
-                Vector3 spot = me + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * (ItemLoudness);
+                Vector3 spot = me + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * 0.6f;
                 // The spot snaps to the navmesh when there is navmesh within 1 m.
                 if (NavMesh.SamplePosition(spot, out NavMeshHit h, 1f, NavMesh.AllAreas))
                 {

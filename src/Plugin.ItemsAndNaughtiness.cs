@@ -385,15 +385,15 @@ namespace ProperButler
                     // Flat speed over the interval; for example, 1.5 m in 0.2 s is 7.5 m/s, which
                     // is over the 6 m/s threshold. A height change of 1 m or more does not count.
                     float speed = FlatDistance(pos, prev) / dt;
-                    if (speed > 6f && speed < RemarkRange && Mathf.Abs(pos.y - prev.y) < 1f)
+                    if (speed > SprintSpeed && speed < 20f && Mathf.Abs(pos.y - prev.y) < 1f)
                     {
                         foreach (var b in AliveButlers)
                         {
                             if (b.currentBehaviourStateIndex == 2) continue;
                             // The player must pass within 4 m of him, measured flat.
-                            if (FlatDistance(b.transform.position, pos) > 4f) continue;
+                            if (FlatDistance(b.transform.position, pos) > SprintRange) continue;
                             var bs = Butlers.GetOrCreateValue(b);
-                            if (Sees(bs, p) && CooledDown(bs, "sprint" + pcid, 4f))
+                            if (Sees(bs, p) && CooledDown(bs, "sprint" + pcid, SprintCooldown))
                                 AddNaughty(b, p, SprintPoints.Value, "sprinting past him", Line.Sprint);
                         }
                     }
@@ -455,9 +455,9 @@ namespace ProperButler
             var it = d.Item;
             if (!it.gameObject.activeInHierarchy || it.parentObject != null) return true;
             if (it.mainObjectRenderer != null && !it.mainObjectRenderer.enabled) return true;
-            // After ThroughDistance seconds, an item lying more than 2.5 m from where it was
+            // After 1.5 seconds, an item lying more than 2.5 m from where it was
             // dropped counts as carried off.
-            return Time.time - d.At > ThroughDistance && Vector3.Distance(it.transform.position, d.Pos) > 2.5f;
+            return Time.time - d.At > 1.5f && Vector3.Distance(it.transform.position, d.Pos) > 2.5f;
         }
 
         static bool IsSpawnedLoot(GrabbableObject it)
@@ -508,7 +508,7 @@ namespace ProperButler
         {
             var s = Butlers.GetOrCreateValue(butler);
             int cid = (int)p.playerClientId;
-            if (!CooledDown(s, "noise" + cid, 3f)) return;
+            if (!CooledDown(s, "noise" + cid, NoiseCooldown)) return;
             string what = noiseID == 75 ? "shouting" : "loud noise (" + noiseID + ")";
             // The first noise per player per butler is only a warning; points start from the
             // second.
@@ -541,7 +541,7 @@ namespace ProperButler
 
         static void HandleBump(ButlerEnemyAI butler, PlayerControllerB p)
         {
-            if (CooledDown(Butlers.GetOrCreateValue(butler), "bump" + (int)p.playerClientId, 5f))
+            if (CooledDown(Butlers.GetOrCreateValue(butler), "bump" + (int)p.playerClientId, BumpCooldown))
                 AddNaughty(butler, p, BumpPoints.Value, "bumped into him", Line.Bump);
         }
 

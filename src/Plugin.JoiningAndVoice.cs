@@ -31,7 +31,7 @@ public partial class Plugin : BaseUnityPlugin
             var vp = victim.transform.position;
             if (Mathf.Abs(bp.y - vp.y) > 3f) continue; // different floor
             // A stalker may join from further away.
-            float joinRange = s.Stalking ? 22.5f : 15f;
+            float joinRange = s.Stalking ? 22.5f : JoinAttackRange;
             // He may join if near the victim or near the leader.
             if (Vector3.Distance(bp, vp) > joinRange && Vector3.Distance(bp, leader.transform.position) > joinRange) continue; // too far away to arrive in time
             // end any chat he is in first
@@ -160,12 +160,12 @@ public partial class Plugin : BaseUnityPlugin
             if (!NavMesh.SamplePosition(pos, out var hit, 2f, NavMesh.AllAreas)) continue;
             if (!SameSpace(g, ms, hit.position, MaintPath)) continue;
             // Set before the mark check, so a player draws at most one remark and one score per
-            // RemarkRange seconds.
-            MaintCaughtUntil[id] = Time.time + RemarkRange;
+            // 20 seconds.
+            MaintCaughtUntil[id] = Time.time + 20f;
             var bs = Butlers.GetOrCreateValue(best);
             // a different line once a body lies there or after a kill
             bool knowsTheBody = BodyRooms.Contains(SharedMaintDoor) || bs.AfterKill != 0;
-            Say(best, knowsTheBody ? Plugin.Line.WarnedMaintYoureAlsoObserved : Plugin.Line.WarnedMaint, true);
+            Say(best, knowsTheBody ? Line.WarnedMaintYoureAlsoObserved : Line.WarnedMaint, true);
             if (bs.Marked.Contains(id)) { Note(p.playerUsername + " is in the maintenance room - already marked."); continue; }
             bs.Score.TryGetValue(id, out var score);
             score += MaintenancePoints.Value;
@@ -404,7 +404,7 @@ public partial class Plugin : BaseUnityPlugin
                 // Linear rolloff makes him fall silent at maxDistance.
                 src.rolloffMode = AudioRolloffMode.Linear;
                 src.dopplerLevel = 0f;
-                src.spread = ForeignTrapWait;
+                src.spread = 30f;
                 if (butler.creatureVoice != null) src.outputAudioMixerGroup = butler.creatureVoice.outputAudioMixerGroup;
                 s.Voice = src;
             }

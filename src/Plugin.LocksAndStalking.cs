@@ -76,7 +76,7 @@ public partial class Plugin : BaseUnityPlugin
         if (door == null) return;
         try
         {
-            LockDoorMethod?.Invoke(door, new object[] { ForeignTrapWait });
+            LockDoorMethod?.Invoke(door, new object[] { 30f });
             var src = Get<AudioSource>(LockSfxField, door);
             var clip = Get<AudioClip>(UnlockClipField, door);
             if (src != null && clip != null) src.PlayOneShot(clip);
@@ -295,8 +295,8 @@ public partial class Plugin : BaseUnityPlugin
             DoorGeo g = GetGeo(door);
             Vector3 bp = o.Butler.transform.position;
             // Give up on a door held open too long, already locked, or left far behind.
-            if (now - o.At > ForeignTrapWait || door.isLocked || !g.Ready
-                || FlatDistance(bp, g.Center) > PatrolMinDistance)
+            if (now - o.At > 30f || door.isLocked || !g.Ready
+                || FlatDistance(bp, g.Center) > 12f)
             { ButlerOpened.Remove(door); continue; }
             // The clock only starts once he is clear of the doorway.
             if (Mathf.Abs(Side(g, bp)) < ThroughDistance) { o.AwayAt = 0f; continue; }
@@ -337,11 +337,11 @@ public partial class Plugin : BaseUnityPlugin
     private static bool CrossedBy(DoorLock door, int pid, float now)
     {
         // Only the latest crosser per door is stored. A later crossing by anyone else hides this
-        // player's, even inside the ForeignTrapWait window.
-        if (LastCrossed.TryGetValue(door, out var rec) && rec.Key == pid && now - rec.Value < ForeignTrapWait) return true;
+        // player's, even inside the 30 s window.
+        if (LastCrossed.TryGetValue(door, out var rec) && rec.Key == pid && now - rec.Value < 30f) return true;
         var twin = Twin(door);
         return twin != null && LastCrossed.TryGetValue(twin, out var rec2)
-            && rec2.Key == pid && now - rec2.Value < ForeignTrapWait;
+            && rec2.Key == pid && now - rec2.Value < 30f;
     }
 
     // So two butlers don't both pick up the same door.
@@ -414,7 +414,7 @@ public partial class Plugin : BaseUnityPlugin
     // Speed him up while stalking, capped at the multiplied normal speed.
     private static void StalkSpeed(ButlerEnemyAI butler, NavMeshAgent agent)
     {
-        if (agent.speed < DoorActionTime) return;
+        if (agent.speed < 0.1f) return;
         float normal = Mathf.Max(Get<float>(IdleSpeedField, butler), FollowSpeed);
         // For example, speed 4, normal 5, multiplier 1.5: min(6, 7.5) gives 6. The speed never
         // rises above 7.5.
@@ -477,8 +477,8 @@ public partial class Plugin : BaseUnityPlugin
         }
         var target = s.StalkTarget;
         int tpid = (int)target.playerClientId;
-        // Seen within the last ThroughDistance seconds.
-        bool seen = s.SeenAt.TryGetValue(tpid, out float seenAt) && now - seenAt < ThroughDistance;
+        // Seen within the last 1.5 seconds.
+        bool seen = s.SeenAt.TryGetValue(tpid, out float seenAt) && now - seenAt < 1.5f;
         string witness = null;
         if (seen)
         {
@@ -560,8 +560,8 @@ public partial class Plugin : BaseUnityPlugin
             if (b == null || b.isEnemyDead || b.currentBehaviourStateIndex == 2) continue;
             var s = Butlers.GetOrCreateValue(b);
             if (s.TrapDoor != null) continue;
-            if (!s.Marked.Contains(pid) || !s.SeenAt.TryGetValue(pid, out float last) || Time.time - last > ThroughDistance) continue;
-            if (FlatDistance(b.transform.position, g.Center) > RemarkRange) continue;
+            if (!s.Marked.Contains(pid) || !s.SeenAt.TryGetValue(pid, out float last) || Time.time - last > 1.5f) continue;
+            if (FlatDistance(b.transform.position, g.Center) > 20f) continue;
             s.TrapDoor = door; s.TrapSide = newSide; s.TrapTarget = p; s.TrapStart = Time.time;
             s.ChoreDoor = null;
             Note($"{p.playerUsername} went through a door - following them in to lock it.");
@@ -584,7 +584,7 @@ public partial class Plugin : BaseUnityPlugin
         if (!TrapMarked.Value || !g.Ready) gone = "";
         else if (target == null || !Valid(target) || !s.Marked.Contains((int)target.playerClientId)) gone = "target gone";
         else if (door.isLocked) gone = "door already locked";
-        else if (now - s.TrapStart > RemarkRange) gone = "took too long";
+        else if (now - s.TrapStart > 20f) gone = "took too long";
         else if (Side(g, target.transform.position) * s.TrapSide < -0.5f) gone = $"{target.playerUsername} came back out";
         if (gone != null)
         {
@@ -604,7 +604,7 @@ public partial class Plugin : BaseUnityPlugin
                 // Aim 2.3 past the door centre on the target's side, snapped to the navmesh within
                 // 1.5. If no point is found, the raw spot is used.
                 Vector3 beyond = g.Center + g.Normal * (s.TrapSide * 2.3f);
-                if (NavMesh.SamplePosition(beyond, out var hit, 1.5f, -1)) beyond = hit.position;
+                if (NavMesh.SamplePosition(beyond, out var hit, 1.5f, NavMesh.AllAreas)) beyond = hit.position;
                 agent.SetDestination(beyond);
             }
             return true;

@@ -132,7 +132,7 @@ namespace ProperButler
             // The cooldown is the line's length plus one second, but never under 2.5 s. A 1.2 s
             // line blocks the next for 2.5 s, a 4 s line for 5 s. Forced lines still move NextLine
             // forward.
-            s.NextLine = Time.time + Mathf.Max(2.5f, LineLength((int)line, variant) + 1f);
+            s.NextLine = Time.time + Mathf.Max(LineGap, LineLength((int)line, variant) + 1f);
 
             ShowLine(butler, (int)line);
             Express(butler, (int)line, variant);
@@ -393,7 +393,7 @@ namespace ProperButler
             bool stalking = ColleagueStalking(butler);
 
             // A colleague is stalking someone: pick a new spot rather than finish a long round.
-            if (s.Patrolling && stalking && now - s.PatrolStart > PatrolMinDistance)
+            if (s.Patrolling && stalking && now - s.PatrolStart > 12f)
             {
                 s.Patrolling = false;
                 s.NextPatrolPick = now;
@@ -522,7 +522,7 @@ namespace ProperButler
                 foreach (Vector3 d in doorsSpots) nearDoor = Mathf.Min(nearDoor, Vector3.Distance(d, p));
 
                 // Other Butlers are not a reason to bunch up.
-                float nearCrew = ForeignTrapWait;
+                float nearCrew = 30f;
                 foreach (Vector3 w in colleagues) nearCrew = Mathf.Min(nearCrew, Vector3.Distance(w, p));
 
                 // Just been round here: go somewhere else, so the whole house gets to see them.
@@ -545,7 +545,7 @@ namespace ProperButler
                 }
                 else
                 {
-                    score = nearDoor * ItemLoudness + nearGuest * StalkSpace + nearCrew * 0.5f
+                    score = nearDoor * 0.6f + nearGuest * 0.8f + nearCrew * 0.5f
                             + Mathf.Min(here, 50f) * 0.2f - staleness + UnityEngine.Random.Range(0f, 8f);
                 }
                 scored.Add(new KeyValuePair<float, Vector3>(score, p));
@@ -608,8 +608,8 @@ namespace ProperButler
             {
                 // Never below Polite, even if the configured watch distance is smaller.
                 if (!stalkMode)
-                    return Mathf.Max(Polite, Mathf.Clamp(PreferredWatchDistance.Value, 3f, PatrolMinDistance));
-                return Mathf.Max(Polite, Mathf.Clamp(StalkWatchDistance.Value, 1f, PatrolMinDistance));
+                    return Mathf.Max(Polite, Mathf.Clamp(PreferredWatchDistance.Value, 3f, 12f));
+                return Mathf.Max(Polite, Mathf.Clamp(StalkWatchDistance.Value, 1f, 12f));
             }
         }
 
@@ -626,7 +626,7 @@ namespace ProperButler
         private static float Chase
         {
             // Never below Guard. With Guard 8 and BeeChaseRadius 5, bees chase out to 8 m.
-            get { return Mathf.Max(Guard, Mathf.Clamp(BeeChaseRadius.Value, 3f, ForeignTrapWait)); }
+            get { return Mathf.Max(Guard, Mathf.Clamp(BeeChaseRadius.Value, 3f, 30f)); }
         }
 
         // ---- Startup ------------------------------------------------------------
@@ -646,7 +646,7 @@ namespace ProperButler
                     new AcceptableValueRange<float>(ThroughDistance, 6f)));
             PreferredWatchDistance = Config.Bind("Butler", "PreferredWatchDistance", 6f,
                 new ConfigDescription("He keeps an eye on players from about this far (metres) with a clear view; closer in tight spaces, but never closer than PoliteDistance. (Host setting)",
-                    new AcceptableValueRange<float>(3f, PatrolMinDistance)));
+                    new AcceptableValueRange<float>(3f, 12f)));
             FollowMemorySeconds = Config.Bind("Butler", "FollowMemorySeconds", 40f,
                 new ConfigDescription("How long after last seeing a player he still goes after them. 0 = never follows. (Host setting)",
                     new AcceptableValueRange<float>(0f, 120f)));
@@ -655,7 +655,7 @@ namespace ProperButler
                     new AcceptableValueRange<float>(2f, 15f)));
             BeeChaseRadius = Config.Bind("Bees", "BeeChaseRadius", 10f,
                 new ConfigDescription("Bees give up the chase once the player is this many metres from the body. (Host setting)",
-                    new AcceptableValueRange<float>(3f, ForeignTrapWait)));
+                    new AcceptableValueRange<float>(3f, 30f)));
 
             // ---- Your own settings (purely local, no sync needed) ------------
             MuteAmbience = Config.Bind("Sound", "MuteAmbience", true,

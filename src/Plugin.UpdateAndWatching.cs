@@ -33,28 +33,28 @@ namespace ProperButler
             try
             {
                 if (__instance == null) return;
-                ((EnemyAI)__instance).openDoorSpeedMultiplier = 10f;
+                __instance.openDoorSpeedMultiplier = DoorSpeed;
                 ButlerState s = Butlers.GetOrCreateValue(__instance);
                 if (!s.HealthSet) ApplyHealth(__instance, s);
                 // BugKnife is applied after ShowStalk, so with both on it wins; in state 2 the
                 // animator is left to vanilla.
-                if (s.ShowStalk && ((EnemyAI)__instance).currentBehaviourStateIndex != 2 && ((EnemyAI)__instance).creatureAnimator != null)
-                    ((EnemyAI)__instance).creatureAnimator.SetInteger("HeldItem", 0);
-                if (s.BugKnife && ((EnemyAI)__instance).currentBehaviourStateIndex != 2 && ((EnemyAI)__instance).creatureAnimator != null)
+                if (s.ShowStalk && __instance.currentBehaviourStateIndex != 2 && __instance.creatureAnimator != null)
+                    __instance.creatureAnimator.SetInteger("HeldItem", 0);
+                if (s.BugKnife && __instance.currentBehaviourStateIndex != 2 && __instance.creatureAnimator != null)
                 {
-                    ((EnemyAI)__instance).creatureAnimator.SetInteger("HeldItem", 2);
-                    ((EnemyAI)__instance).creatureAnimator.SetBool("Running", true);
+                    __instance.creatureAnimator.SetInteger("HeldItem", 2);
+                    __instance.creatureAnimator.SetBool("Running", true);
                 }
                 DetectKill(__instance, s);
                 DoorwayManners(__instance, s);
 
                 // everything below is decision-making - only whoever owns this instance decides
-                if (!((NetworkBehaviour)__instance).IsOwner) return;
+                if (!__instance.IsOwner) return;
 
-                NavMeshAgent navAgent = ((EnemyAI)__instance).agent;
+                NavMeshAgent navAgent = __instance.agent;
                 // only while he's murdering: a vanilla state transition wrote a new base speed - scale it
-                if (((EnemyAI)__instance).currentBehaviourStateIndex == 2 && !((EnemyAI)__instance).isEnemyDead && navAgent != null && navAgent.enabled
-                    && ((EnemyAI)__instance).stunNormalizedTimer <= 0f
+                if (__instance.currentBehaviourStateIndex == 2 && !__instance.isEnemyDead && navAgent != null && navAgent.enabled
+                    && __instance.stunNormalizedTimer <= 0f
                     && Mathf.Abs(navAgent.speed - s.MurderSetSpeed) > 0.01f)
                 {
                     // Stores the speed he was given, so the check above fires only when something
@@ -65,19 +65,19 @@ namespace ProperButler
                     navAgent.speed = s.MurderSetSpeed;
                 }
 
-                if (((EnemyAI)__instance).isEnemyDead || ((EnemyAI)__instance).currentBehaviourStateIndex == 2 || ((EnemyAI)__instance).inSpecialAnimation || ((EnemyAI)__instance).stunNormalizedTimer > 0f || navAgent == null || !((Behaviour)navAgent).enabled || !navAgent.isOnNavMesh)
+                if (__instance.isEnemyDead || __instance.currentBehaviourStateIndex == 2 || __instance.inSpecialAnimation || __instance.stunNormalizedTimer > 0f || navAgent == null || !navAgent.enabled || !navAgent.isOnNavMesh)
                 {
                     // out of a job (murdering, dead, stunned or off the mesh): anything he is holding goes
                     s.BackingOff = false;
                     // Dead, he never finishes the tidying: he lets go of the body and their things.
-                    if (IsHost && s.AfterKill != 0 && ((EnemyAI)__instance).isEnemyDead) EndAfterKill(__instance, s, "Stopped tidying (killed).");
+                    if (IsHost && s.AfterKill != 0 && __instance.isEnemyDead) EndAfterKill(__instance, s, "Stopped tidying (killed).");
                     // && binds tighter than ||, so a held loot item or a loot pile is always
                     // dropped, but carried items only while AfterKill is 0.
                     if (s.LootItem != null || s.LootPile.Count > 0 || s.CarriedItems.Count > 0 && s.AfterKill == 0) DropEverythingHeld(__instance, s);
                     return;
                 }
 
-                Vector3 me = ((Component)__instance).transform.position;
+                Vector3 me = __instance.transform.position;
                 StartOfRound round = StartOfRound.Instance;
                 if (round == null) return;
 
@@ -85,10 +85,10 @@ namespace ProperButler
 
                 // standing still while watching someone: keep facing them
                 PlayerControllerB watch = s.Watching;
-                // He faces the watched player only when nearly stopped (below ItemLoudness), not
+                // He faces the watched player only when nearly stopped (below 0.6 m/s), not
                 // holding loot, and not after a kill.
                 if (watch != null && Valid(watch) && s.AfterKill == 0 && s.LootItem == null
-                    && navAgent.velocity.magnitude < ItemLoudness)
+                    && navAgent.velocity.magnitude < 0.6f)
                     FaceTowards(__instance, watch.transform.position);
 
                 UpdateMode(__instance, s, round);
@@ -119,7 +119,7 @@ namespace ProperButler
 
                 // The extra metre while backing off gives hysteresis, so a player standing right
                 // at Space does not flip him between backing off and carrying on each frame.
-                float personal = s.BackingOff ? Space + 1.0f : Space;       // he keeps a little further clear of whoever is standing in his way
+                float personal = s.BackingOff ? Space + BackOffExtra : Space;       // he keeps a little further clear of whoever is standing in his way
                 PlayerControllerB closest = null;
                 // Starting at the personal radius means only players inside it can become closest;
                 // null means nobody is crowding him.
@@ -148,7 +148,7 @@ namespace ProperButler
                     s.BackingOff = true;
                     // A back-off lasts at most 2.5 seconds and ends sooner once nobody is inside
                     // the radius.
-                    s.BackOffUntil = Time.time + 2.5f;
+                    s.BackOffUntil = Time.time + BackOffMaxSeconds;
                     if (DebugLog.Value && Time.time >= s.NextBackOffNote)
                     {
                         s.NextBackOffNote = Time.time + 2f;
@@ -169,15 +169,15 @@ namespace ProperButler
 
                 // Straight away first, then the turned directions; a spot counts only if it ends
                 // up further from the player than he is now.
-                foreach (float angle in new float[] { 0f, PatrolGiveUp, -45f, 90f, -90f })
+                foreach (float angle in new float[] { 0f, 45f, -45f, 90f, -90f })
                 {
                     Vector3 dir = Quaternion.Euler(0f, angle, 0f) * away;
-                    if (NavMesh.SamplePosition(me + dir * 2.5f, out NavMeshHit hit, ThroughDistance, NavMesh.AllAreas)
+                    if (NavMesh.SamplePosition(me + dir * BackOffStep, out NavMeshHit hit, ThroughDistance, NavMesh.AllAreas)
                         && Vector3.Distance(hit.position, closest.transform.position) > dist)
                     {
                         navAgent.SetDestination(hit.position);
                         // Raises speed to at least 3.5 but never lowers a faster one.
-                        navAgent.speed = Mathf.Max(navAgent.speed, 3.5f);
+                        navAgent.speed = Mathf.Max(navAgent.speed, BackOffMinSpeed);
                         return;
                     }
                 }
@@ -201,9 +201,9 @@ namespace ProperButler
                 Vector3 span = head - eye;
                 span.y = 0f;
                 // Within 75 degrees of his facing counts as in front; the player he already
-                // watches counts from any angle up to PatrolMinDistance.
+                // watches counts from any angle up to 12 m.
                 bool inFront = Vector3.Angle(butler.transform.forward, span) < 75f      // almost straight ahead
-                    || (p == s.Watching && d <= PatrolMinDistance);           // already watching them: any angle counts up close
+                    || (p == s.Watching && d <= 12f);           // already watching them: any angle counts up close
                 // Anyone within 4 m is noticed at any angle; beyond that only in front; either way
                 // only with a clear line of sight.
                 if (d > 4f && !inFront) continue;      // further off and not in front of him: not seen
@@ -363,10 +363,10 @@ namespace ProperButler
                 {
                     if (!Valid(p) || (int)p.playerClientId != id) continue;
                     NavMeshPath path = new NavMeshPath();
-                    // A partial path is accepted; the player must be within RemarkRange by path
+                    // A partial path is accepted; the player must be within 20 m by path
                     // yet more than ThroughDistance away.
                     if (NavMesh.CalculatePath(me, p.transform.position, NavMesh.AllAreas, path) && path.status != NavMeshPathStatus.PathInvalid
-                        && PathLength(me, path) <= RemarkRange && FlatDistance(me, p.transform.position) > ThroughDistance)
+                        && PathLength(me, path) <= 20f && FlatDistance(me, p.transform.position) > ThroughDistance)
                     {
                         point = p.transform.position;
                         s.FollowDoor = null;
@@ -496,7 +496,7 @@ namespace ProperButler
             if (away.sqrMagnitude < 0.01f) away = crowded.transform.right;
             away.Normalize();
 
-            foreach (float angle in new float[] { 0f, ForeignTrapWait, -30f, 60f, -60f })
+            foreach (float angle in new float[] { 0f, 30f, -30f, 60f, -60f })
             {
                 if (!NavMesh.SamplePosition(them + Quaternion.Euler(0f, angle, 0f) * away * Polite, out NavMeshHit hit, ThroughDistance, NavMesh.AllAreas)) continue;
                 Vector3 off = hit.position - them;
@@ -537,7 +537,7 @@ namespace ProperButler
             // In the murdering state the vanilla collision runs with butlerStabbing set, so
             // DamagePlayerPrefix scales only damage dealt inside that call; any other bump skips
             // the vanilla handler entirely.
-            if (((EnemyAI)__instance).currentBehaviourStateIndex == 2)
+            if (__instance.currentBehaviourStateIndex == 2)
             {
                 butlerStabbing = true;
                 return true;
@@ -600,7 +600,7 @@ namespace ProperButler
             if (DebugLog.Value && Time.time >= s.NextBlockNote)
             {
                 s.NextBlockNote = Time.time + 5f;
-                string who = ((EnemyAI)butler).targetPlayer != null ? ((EnemyAI)butler).targetPlayer.playerUsername : "someone";
+                string who = butler.targetPlayer != null ? butler.targetPlayer.playerUsername : "someone";
                 Note("Vanilla wanted to murder " + who + " - blocked (not marked, or not alone long enough).");
             }
             return true;
@@ -613,20 +613,20 @@ namespace ProperButler
             if (__0 != 1 && __0 != 2) return true;
             ButlerEnemyAI butler = __instance as ButlerEnemyAI;
             if (butler == null || __instance.currentBehaviourStateIndex == __0) return true;
-            if (!((NetworkBehaviour)__instance).IsOwner) return true;
+            if (!__instance.IsOwner) return true;
             // On the owner the switch to state 1 is always suppressed.
             if (__0 == 1) return false;
             // Returning false skips the vanilla switch, so a blocked murder leaves him in his
             // current state.
-            return !BlockMurder(butler, ((EnemyAI)butler).targetPlayer);
+            return !BlockMurder(butler, butler.targetPlayer);
         }
 
         internal static bool OwnershipStatePrefix(ButlerEnemyAI __instance, int __0, ulong __1)
         {
-            if (__0 != 2 || ((EnemyAI)__instance).currentBehaviourStateIndex == 2) return true;
+            if (__0 != 2 || __instance.currentBehaviourStateIndex == 2) return true;
             // Prefers the player named by the client id, falling back to the current target; a
             // null victim gets through only on berserk or recent damage.
-            PlayerControllerB victim = PlayerByClientId(__1) ?? ((EnemyAI)__instance).targetPlayer;
+            PlayerControllerB victim = PlayerByClientId(__1) ?? __instance.targetPlayer;
             return !BlockMurder(__instance, victim);
         }
 

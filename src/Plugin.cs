@@ -473,14 +473,14 @@ namespace ProperButler
                     NavMeshHit bodyHit;
                     // Only for Rooms style, and only if the body's spot can be snapped to the
                     // navmesh within 2.5 m. The trip is dropped when the body lies in a space of
-                    // 4.5 m or less (FollowSpeed is reused as that limit) and the target is no
+                    // 4.5 m or less and the target is no
                     // more than 0.5 m smaller. Example: here 3.0, there 2.8 stays; there 2.4 is
                     // carried.
                     if (carry && !BrackenStyle() && NavMesh.SamplePosition(part.position, out bodyHit, 2.5f, NavMesh.AllAreas))
                     {
                         float here = RoomSize(bodyHit.position);
                         float there = RoomSize(s.AkDrop);
-                        if (here <= FollowSpeed && there >= here - 0.5f)
+                        if (here <= 4.5f && there >= here - 0.5f)
                         {
                             s.AkDoor = null;
                             EndAfterKill(butler, s, "Not worth moving (here " + here.ToString("0.0") +
