@@ -40,7 +40,7 @@ namespace ProperButler
             DoorGeo g = GetGeo(d);
             switch (s.ActionKind)
             {
-                case 1:
+                case Act.Close:
                     if (AnyOpen(d) && !d.isLocked)
                     {
                         // Someone within 1.2 m of the doorway pushes the close back by 0.25 s,
@@ -56,7 +56,7 @@ namespace ProperButler
                     s.ActionKind = 0;
                     return false;
 
-                case 2:
+                case Act.CloseLock:
                     // Stop if the door is already locked, or if there is neither a victim nor a
                     // body to lock in.
                     if (d.isLocked || (s.ActionVictim == null && !s.ActionBody))
@@ -81,10 +81,10 @@ namespace ProperButler
                     }
 
                     // Shut: lock it next, then check it really holds.
-                    StartAction(s, 3, d);
+                    StartAction(s, Act.Lock, d);
                     return true;
 
-                case 3:
+                case Act.Lock:
                     // Verify the door is really shut before locking it.
                     if (d.isLocked || (s.ActionVictim == null && !s.ActionBody))
                     {
@@ -94,12 +94,12 @@ namespace ProperButler
                         return false;
                     }
 
-                    // Steps 2 and 3 alternate until the door stays shut. The victim and body check
+                    // CloseLock and Lock alternate until the door stays shut. The victim and body check
                     // at the top of each step is what ends the loop.
                     if (AnyOpen(d))
                     {
                         // Still open - it would not stay shut: close it again.
-                        StartAction(s, 2, d);
+                        StartAction(s, Act.CloseLock, d);
                         return true;
                     }
 
@@ -154,7 +154,7 @@ namespace ProperButler
                     Note("Locked the door - alone with " + s.LockedVictim.playerUsername + ".");
                     return false;
 
-                case 4:
+                case Act.Unlock:
                     if (d.isLocked || (Twin(d) != null && Twin(d).isLocked))
                     {
                         UnlockDoor(d);
@@ -311,7 +311,7 @@ namespace ProperButler
             }
 
             s.UnlockTarget = null;
-            StartAction(s, 4, d);
+            StartAction(s, Act.Unlock, d);
             return true;
         }
 
@@ -368,7 +368,7 @@ namespace ProperButler
 
             Note("Finished here - unlocking his door.");
             s.LockedDoor = null;
-            StartAction(s, 4, door);
+            StartAction(s, Act.Unlock, door);
         }
 
         // Closing the doors he left open behind him. Never mid-chase (the caller checks), never
@@ -474,7 +474,7 @@ namespace ProperButler
 
             // At the door: pause, then swing it shut - through the same safe stepper as his locks.
             s.ChoreDoor = null;
-            StartAction(s, 1, door);
+            StartAction(s, Act.Close, door);
             Note("Closing a door someone left open.");
             return true;
         }

@@ -317,17 +317,17 @@ public partial class Plugin : BaseUnityPlugin
             if (quarry != null && Valid(quarry) && Side(g, bp) * Side(g, quarry.transform.position) < 0f) continue;
             // Lock the stalked player in if they just came through and are on his side.
             PlayerControllerB stalked = s.StalkTarget;
-            // Kind 2 locks in the stalked player who just came through to his side. Otherwise kind
-            // 1 acts on the door alone.
+            // CloseLock locks in the stalked player who just came through to his side. Otherwise
+            // Close acts on the door alone.
             if (s.Stalking && stalked != null && Valid(stalked)
                 && CrossedBy(door, (int)stalked.playerClientId, now)
                 && Side(g, bp) * Side(g, stalked.transform.position) > 0f)
             {
                 s.ActionVictim = stalked;
-                StartAction(s, 2, door);
+                StartAction(s, Act.CloseLock, door);
             }
             else
-                StartAction(s, 1, door);
+                StartAction(s, Act.Close, door);
             // Removed once handled, so the same door cannot start a second action.
             ButlerOpened.Remove(door);
         }
@@ -593,7 +593,7 @@ public partial class Plugin : BaseUnityPlugin
             return false;
         }
         // A lock action is already under way, so the trap keeps him busy.
-        if (s.ActionKind == 2 || s.ActionKind == 3) return true;
+        if (s.ActionKind == Act.CloseLock || s.ActionKind == Act.Lock) return true;
         if (Side(g, me) * s.TrapSide < ThroughDistance)
         {
             WalkBriskly(butler, agent);
@@ -616,7 +616,7 @@ public partial class Plugin : BaseUnityPlugin
         s.ActionVictim = target;
         s.TrapDoor = null;
         // Kind 2 if the door is still open, kind 3 if it has already closed.
-        StartAction(s, AnyOpen(door) ? 2 : 3, door);
+        StartAction(s, AnyOpen(door) ? Act.CloseLock : Act.Lock, door);
         return true;
     }
 

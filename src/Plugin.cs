@@ -408,7 +408,7 @@ namespace ProperButler
                                 // UnlockTarget handling.
                                 if (og.Ready && DoorDistance(open, og, me) <= 7f && Mathf.Abs(og.Center.y - me.y) < 2.5f)
                                 {
-                                    StartAction(s, 4, open);
+                                    StartAction(s, Act.Unlock, open);
                                     Note("Shut in with the body - unlocking the door from here.");
                                 }
                                 else
@@ -538,7 +538,7 @@ namespace ProperButler
                             if (s.ActionKind == 0)
                             {
                                 Note("Unlocking his maintenance room.");
-                                StartAction(s, 4, s.AkDoor);
+                                StartAction(s, Act.Unlock, s.AkDoor);
                             }
                             agent.SetDestination(me);
                         }
@@ -620,10 +620,10 @@ namespace ProperButler
                     if (LockBodyRoom.Value && !lk.isLocked)
                     {
                         s.ActionVictim = null; s.ActionBody = true; s.ActionQuiet = true;
-                        // Action 2 when either half is open, otherwise 3.
-                        StartAction(s, AnyOpen(lk) ? 2 : 3, lk);
+                        // CloseLock when either half is open, otherwise Lock.
+                        StartAction(s, AnyOpen(lk) ? Act.CloseLock : Act.Lock, lk);
                     }
-                    else if (AnyOpen(lk)) StartAction(s, 1, lk);
+                    else if (AnyOpen(lk)) StartAction(s, Act.Close, lk);
 
                     Note("Body put away" + (LockBodyRoom.Value ? " - locking the room." : "."));
                     return true;
