@@ -97,7 +97,7 @@ namespace ProperButler
                 // 2, and inside 2.3 he stops walking and stands in reach.
                 if (!s.BugKnife && FlatDistance(me, chase.transform.position) <= 3f) SetBugKnife(butler, s, true);
                 if (FlatDistance(me, chase.transform.position) <= 2f) Anger(butler, chase);
-                if (FlatDistance(me, chase.transform.position) > 2.3000002f)
+                if (FlatDistance(me, chase.transform.position) > SwatRange - 0.6f)
                 { WalkTo(butler, s, agent, chase.transform.position); StalkSpeed(butler, agent); }
                 else agent.SetDestination(me);
                 // Called every tick; Swat itself enforces range and cooldown.

@@ -1,4 +1,4 @@
-// Jobs 11 (after the kill) and 17 (bees guard the body) of ../shared/JOBS.md, and the rules they rest on.
+// After the kill and the bees guarding the body, and the rules they rest on.
 using System;
 using System.Linq;
 using GameNetcodeStuff;

@@ -1,4 +1,4 @@
-// Jobs 12 (doors) and 13 (trapping a marked player), with the navigation they rest on.
+// Doors and trapping a marked player, with the navigation they rest on.
 using System;
 using System.Linq;
 using System.Reflection;

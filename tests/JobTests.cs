@@ -1,4 +1,4 @@
-// One short test a job of ../shared/JOBS.md, each started the way the game starts it.
+// Loading, his health and a first naughtiness, each started the way the game starts it.
 using System.IO;
 using System.Linq;
 using ProperButler;

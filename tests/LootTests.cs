@@ -1,4 +1,4 @@
-// Job 15 (putting loot back) and job 16 (bugs and dead monsters), each started the way the game starts it.
+// Putting loot back, and bugs and dead monsters, each started the way the game starts it.
 using System.Collections.Generic;
 using System.Reflection;
 using ProperButler;

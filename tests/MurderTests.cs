@@ -1,4 +1,4 @@
-// Jobs 8, 9, 10 and 14 of ../shared/JOBS.md: stalking, the murder rules, joining an attack, waiting at the exit.
+// Stalking, the murder rules, joining an attack, waiting at the exit.
 using System.Linq;
 using System.Reflection;
 using GameNetcodeStuff;

@@ -1,4 +1,4 @@
-// Naughtiness (job 6) and the maintenance room (job 7): what scores, what is forgiven, and his remarks.
+// Naughtiness and the maintenance room: what scores, what is forgiven, and his remarks.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Job 21 (sound): voice lines from WAV files, the buzz, the vanilla sounds and the mutes.
+// Sound: voice lines from WAV files, the buzz, the vanilla sounds and the mutes.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// Jobs 2 (multiplayer sync), 22 (text remarks) and 23 (debug log) of ../shared/JOBS.md.
+// Multiplayer sync, text remarks and the debug log.
 using System;
 using System.Collections.Generic;
 using System.Linq;

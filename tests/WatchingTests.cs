@@ -1,4 +1,4 @@
-// Personal space, watching, rounds, chats between Butlers and giving way (jobs 4, 5, 18, 19, 20).
+// Personal space, watching, rounds, chats between Butlers and giving way.
 using System.Linq;
 using GameNetcodeStuff;
 using ProperButler;
